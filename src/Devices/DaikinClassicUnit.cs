@@ -106,9 +106,9 @@ namespace SOLNOTEC.Devices
 			}
 		}
 
-		internal override void setLogger(Action<string> anAction)
+		internal override void setConsole(Action<string> anAction)
 		{
-			base.setLogger(anAction);
+			base.setConsole(anAction);
 
 			// Reads the field once, so a concurrent muffle setting it to null cannot slip in
 			// between the check and the assignment.
@@ -194,7 +194,7 @@ namespace SOLNOTEC.Devices
 			{
 				if (!refusedReported)
 				{
-					raiseAttention?.Invoke(string.Format("SDK.Daikin: device [{0}] at {1} is refusing connections ({2}) - WiFi/Wireless LAN HomeKit may be off, or the address is wrong; the SDK will keep trying but cannot fix this", Name, Address, lHttp.Status));
+					onError?.Invoke(string.Format("SDK.Daikin: device [{0}] at {1} is refusing connections ({2}) - WiFi/Wireless LAN HomeKit may be off, or the address is wrong; the SDK will keep trying but cannot fix this", Name, Address, lHttp.Status));
 				}
 
 				refusedReported = true;
@@ -397,9 +397,9 @@ namespace SOLNOTEC.Devices
 				bool lVertical = field(anInfo, "s_ud", string.Empty) == "1";
 				bool lHorizontal = field(anInfo, "s_lr", string.Empty) == "1";
 
-				if (lVertical && lHorizontal) return DaikinUnit.cSwingVertHor;
-				if (lVertical) return DaikinUnit.cSwingVert;
-				if (lHorizontal) return DaikinUnit.cSwingHor;
+				if (lVertical && lHorizontal) return DaikinUnit.cBoth;
+				if (lVertical) return DaikinUnit.cVertical;
+				if (lHorizontal) return DaikinUnit.cHorizontal;
 
 				return DaikinUnit.cSwingOff;
 			}
@@ -409,11 +409,11 @@ namespace SOLNOTEC.Devices
 				case "0":
 					return DaikinUnit.cSwingOff;
 				case "2":
-					return DaikinUnit.cSwingHor;
+					return DaikinUnit.cHorizontal;
 				case "3":
-					return DaikinUnit.cSwingVertHor;
+					return DaikinUnit.cBoth;
 				case "1":
-					return DaikinUnit.cSwingVert;
+					return DaikinUnit.cVertical;
 			}
 
 			return null;
@@ -425,7 +425,7 @@ namespace SOLNOTEC.Devices
 			// yields Recommend, and an absent value yields Off.
 			string[] lFlags = (aSmtMode ?? string.Empty).Split('/');
 
-			return lFlags.Contains("2") ? DaikinUnit.cSmartRecommend : lFlags.Contains(ax.os(-1203928102)) ? DaikinUnit.cSmartRestraint : DaikinUnit.cSmartOff;
+			return lFlags.Contains("2") ? DaikinUnit.cPowerful : lFlags.Contains(ax.os(-1203928102)) ? DaikinUnit.cEcono : DaikinUnit.cNormal;
 		}
 
 		private void apply(Dictionary<string, string> anInfo, Dictionary<string, string> aControl)
@@ -598,8 +598,8 @@ namespace SOLNOTEC.Devices
 
 				if (lControl.ContainsKey("s_ud") || lControl.ContainsKey("s_lr"))
 				{
-					lFields.Add("s_ud=" + (lSwing == DaikinUnit.cSwingVert || lSwing == DaikinUnit.cSwingVertHor ? "1" : "0"));
-					lFields.Add("s_lr=" + (lSwing == DaikinUnit.cSwingHor || lSwing == DaikinUnit.cSwingVertHor ? "1" : "0"));
+					lFields.Add("s_ud=" + (lSwing == DaikinUnit.cVertical || lSwing == DaikinUnit.cBoth ? "1" : "0"));
+					lFields.Add("s_lr=" + (lSwing == DaikinUnit.cHorizontal || lSwing == DaikinUnit.cBoth ? "1" : "0"));
 				}
 				else if (lControl.ContainsKey("mNavi"))
 				{
@@ -639,7 +639,7 @@ namespace SOLNOTEC.Devices
 				// actual refusal from the unit raises attention.
 				if (lVerdict != null)
 				{
-					raiseAttention?.Invoke(Name + " refused a write: " + lVerdict + " for fields = " + string.Join("&", lFields) + ".  If the unit is far out of step with the PC (a band of \"0\" echoes, a refused write, or a power button that does nothing) open the Daikin cloud app for this unit once - that round trip pulls the unit back in step - then try again here.");
+					onError?.Invoke(Name + " refused a write: " + lVerdict + " for fields = " + string.Join("&", lFields) + ".  If the unit is far out of step with the PC (a band of \"0\" echoes, a refused write, or a power button that does nothing) open the Daikin cloud app for this unit once - that round trip pulls the unit back in step - then try again here.");
 				}
 
 				return false;
@@ -683,11 +683,11 @@ namespace SOLNOTEC.Devices
 			string lRecommend = "1";
 			string lVerdict;
 
-			if (aSmart == DaikinUnit.cSmartRecommend)
+			if (aSmart == DaikinUnit.cPowerful)
 			{
 				lFlags.Add("1");
 			}
-			else if (aSmart == DaikinUnit.cSmartRestraint)
+			else if (aSmart == DaikinUnit.cEcono)
 			{
 				lFlags.Add("2");
 			}
@@ -698,12 +698,12 @@ namespace SOLNOTEC.Devices
 				lRecommend = "0";
 				string lCurrent = smartFromFlags(field(lastInfo, "smtMode", string.Empty));
 
-				if (lCurrent == DaikinUnit.cSmartRecommend)
+				if (lCurrent == DaikinUnit.cPowerful)
 				{
 					lFlags.Add("1");
 				}
 
-				if (lCurrent == DaikinUnit.cSmartRestraint)
+				if (lCurrent == DaikinUnit.cEcono)
 				{
 					lFlags.Add("2");
 				}
@@ -724,7 +724,7 @@ namespace SOLNOTEC.Devices
 
 					if (lVerdict != null)
 					{
-						raiseAttention?.Invoke(Name + " refused a smart-mode write: " + aSmart + ax.os(-1203928682) + lVerdict + "  If the unit is far out of step with the PC (a write refused, or a button that does nothing) open the Daikin cloud app for this unit once - that round trip pulls the unit back in step - then try again here.");
+						onError?.Invoke(Name + " refused a smart-mode write: " + aSmart + ax.os(-1203928682) + lVerdict + "  If the unit is far out of step with the PC (a write refused, or a button that does nothing) open the Daikin cloud app for this unit once - that round trip pulls the unit back in step - then try again here.");
 					}
 				}
 			}

@@ -33,8 +33,7 @@ namespace SOLNOTEC.Devices
         /// </summary>
         public const string cPath = @"dsiot/multireq";
         /// <summary>
-        /// Replaced under _lock by dsiotLink and cleared by the parameterless
-        /// __n2216498b675264c519650342; while it is null every dsiotPost returns null.
+        /// Replaced under _lock by dsiotLink and cleared by the muffle; while it is null every dsiotPost returns null.
         /// </summary>
         private SOLNOTECHttp dsiotHttp;
         /// <summary>
@@ -80,7 +79,7 @@ namespace SOLNOTEC.Devices
             if (!string.IsNullOrEmpty(name)) this.Name = name;
             // Opens the link at once; the HTTP object copies onConsole and onException as they are
             // at this moment, so a console handler assigned later reaches it only through
-            // __n2216498b675264c519650342(Action<string>) or a new dsiotLink.
+            // setConsole(Action<string>) or a new dsiotLink.
             this.dsiotLink(ipOrUrl);
         }
 
@@ -90,11 +89,11 @@ namespace SOLNOTEC.Devices
         /// </summary>
         private static readonly Dictionary<string, string[]> cDsiotBlock = new Dictionary<string, string[]>
         {
-            { DaikinUnit.cModeAuto, new[] { "F003", "A00B", "A00E", "A002", "A00E" } },
-            { DaikinUnit.cModeCool, new[] { "A002", "A00B", "A00D", "A00F", "A00D" } },
-            { DaikinUnit.cModeHeat, new[] { "A002", "A001", "A003", "A011", "A003" } },
-            { DaikinUnit.cModeFan, new[] { "A002", null, "A006", "A011", "A006" } },
-            { DaikinUnit.cModeDry, new[] { "F005", null, null, "A00C", "A00D" } },
+            { DaikinUnit.cModeAuto, new[] { "F003", "A00B", "A00E", "A002", "A004" } },
+            { DaikinUnit.cModeCool, new[] { "A002", "A00B", "A00D", "A00F", "A005" } },
+            { DaikinUnit.cModeHeat, new[] { "F004", "A001", "A003", "A011", "A007" } },
+            { DaikinUnit.cModeFan, new[] { "F006", null, "A006", "A011", "A008" } },
+            { DaikinUnit.cModeDry, new[] { "F005", null, null, "A00C", "A009" } },
         };
 
         #region Connection
@@ -126,9 +125,9 @@ namespace SOLNOTEC.Devices
         /// the field to a local first means a concurrent dispose that nulls it cannot cause a null
         /// dereference here.
         /// </summary>
-        internal override void __n2216498b675264c519650342(Action<string> onConsole)
+        internal override void setConsole(Action<string> onConsole)
         {
-            base.__n2216498b675264c519650342(onConsole);
+            base.setConsole(onConsole);
             var unit = this.dsiotHttp;
             if (unit != null) unit.onConsole = onConsole;
         }
@@ -137,7 +136,7 @@ namespace SOLNOTEC.Devices
         /// Releases the link under _lock; afterwards dsiotPost returns null, so polls and any
         /// non-empty write fail until dsiotLink runs again.
         /// </summary>
-        internal override void __n2216498b675264c519650342()
+        internal override void muffle()
         {
             this.onConsole?.Invoke("DSIOT " + this.Name + " dispose");
             lock (this._lock)
@@ -388,7 +387,7 @@ namespace SOLNOTEC.Devices
             switch ((pairFan ?? string.Empty).ToUpperInvariant())
             {
                 case "F002": return DaikinUnit.cFanAuto;
-                case "F00B": return DaikinUnit.cFanQuiet;
+                case "F00B": return DaikinUnit.cQuiet;
                 // Numbered levels run from F003 for level 1 to F007 for level 5, always two above
                 // the level.
                 case "F003": return DaikinUnit.fanName(1);
@@ -406,7 +405,7 @@ namespace SOLNOTEC.Devices
         internal static string dsiotFanToByte(string fan)
         {
             if (fan == DaikinUnit.cFanAuto) return "F002";
-            if (fan == DaikinUnit.cFanQuiet) return "F00B";
+            if (fan == DaikinUnit.cQuiet) return "F00B";
 
             // Uses the same offset of two in reverse, so level 3 gives "F005"; a level of zero or
             // below gives null, and write then rejects the change.
@@ -463,8 +462,8 @@ namespace SOLNOTEC.Devices
             this.dsiotSmartMd = modeHasOn;
             this.dsiotSmartNicemode = modeHasOff;
             if (modeHasOn && modeHasOff) this.establishSwings(DaikinUnit.cSwings);
-            else if (modeHasOn) this.establishSwings(new[] { DaikinUnit.cSncOff, DaikinUnit.cSncUp });
-            else if (modeHasOff) this.establishSwings(new[] { DaikinUnit.cSncOff, DaikinUnit.cSncDown });
+            else if (modeHasOn) this.establishSwings(new[] { DaikinUnit.cSwingOff, DaikinUnit.cVertical });
+            else if (modeHasOff) this.establishSwings(new[] { DaikinUnit.cSwingOff, DaikinUnit.cHorizontal });
 
             // With no current mode or no swing axis at all, swing stays null.
             if (block != null && (modeHasOn || modeHasOff))
@@ -476,9 +475,9 @@ namespace SOLNOTEC.Devices
                 bool right = (DaikinDsiotUnit.dsiotValueAt(pairA, new[] { DaikinUnit.metaKeyEmModeSt, block[4] }) ?? string.Empty)
                     .ToUpperInvariant().Contains(DaikinUnit.hexBit[3]);
 
-                // Both axes on gives cSncUpDown, up/down alone gives cSncUp, left/right alone
-                // gives cSncDown, and neither gives cSncOff.
-                swing = up && right ? DaikinUnit.cSncUpDown : up ? DaikinUnit.cSncUp : right ? DaikinUnit.cSncDown : DaikinUnit.cSncOff;
+                // Both axes on gives cBoth, up/down alone gives cVertical, left/right alone
+                // gives cHorizontal, and neither gives cSwingOff.
+                swing = up && right ? DaikinUnit.cBoth : up ? DaikinUnit.cVertical : right ? DaikinUnit.cHorizontal : DaikinUnit.cSwingOff;
             }
 
             // Power save lives in pair A under metaKeyScheduleTimer and HighRW in pair C; the
@@ -493,10 +492,10 @@ namespace SOLNOTEC.Devices
             if (this.dsiotSmartPowerSave || this.dsiotSmartHighRW)
             {
                 // HighRW wins when both read cBitOn; when an option is supported but neither is
-                // on, the result is cSmartOff.
-                smart = nice == DaikinUnit.cBitOn ? DaikinUnit.cSmartHighRW
-                    : smd == DaikinUnit.cBitOn ? DaikinUnit.cSmartPowerSave
-                    : DaikinUnit.cSmartOff;
+                // on, the result is cNormal.
+                smart = nice == DaikinUnit.cBitOn ? DaikinUnit.cPowerful
+                    : smd == DaikinUnit.cBitOn ? DaikinUnit.cEcono
+                    : DaikinUnit.cNormal;
             }
 
             // The first byte of the temperature value is passed on as a whole number, so "16"
@@ -650,24 +649,24 @@ namespace SOLNOTEC.Devices
 
                 if (change.swing != null)
                 {
-                    // Only axes the last poll found are written; a requested cSncUp turns the
+                    // Only axes the last poll found are written; a requested cVertical turns the
                     // up/down axis on and, when that axis exists, the left/right axis off.
                     if (dsiotSmartMd)
                     {
-                        DaikinDsiotUnit.dsiotAdd(group, DaikinUnit.metaKeyEmModeSt, values[3], change.swing == DaikinUnit.cSncUp || change.swing == DaikinUnit.cSncUpDown ? DaikinUnit.cBitOn : DaikinUnit.cBitOff);
+                        DaikinDsiotUnit.dsiotAdd(group, DaikinUnit.metaKeyEmModeSt, values[3], change.swing == DaikinUnit.cVertical || change.swing == DaikinUnit.cBoth ? DaikinUnit.cBitOn : DaikinUnit.cBitOff);
                     }
                     if (dsiotSmartNicemode)
                     {
-                        DaikinDsiotUnit.dsiotAdd(group, DaikinUnit.metaKeyEmModeSt, values[4], change.swing == DaikinUnit.cSncDown || change.swing == DaikinUnit.cSncUpDown ? DaikinUnit.cBitOn : DaikinUnit.cBitOff);
+                        DaikinDsiotUnit.dsiotAdd(group, DaikinUnit.metaKeyEmModeSt, values[4], change.swing == DaikinUnit.cHorizontal || change.swing == DaikinUnit.cBoth ? DaikinUnit.cBitOn : DaikinUnit.cBitOff);
                     }
                 }
 
                 if (change.smart != null)
                 {
-                    // Choosing one smart option writes the other off, so cSmartOff clears both;
+                    // Choosing one smart option writes the other off, so cNormal clears both;
                     // HighRW goes in the separate control group.
-                    if (dsiotSmartPowerSave) DaikinDsiotUnit.dsiotAdd(group, DaikinUnit.metaKeyScheduleTimer, "A011", change.smart == DaikinUnit.cSmartPowerSave ? DaikinUnit.cBitOn : DaikinUnit.cBitOff);
-                    if (dsiotSmartHighRW) DaikinDsiotUnit.dsiotAdd(pairC, DaikinUnit.metaKeyScheduleTimer, DaikinUnit.metaKeyNicemode, change.smart == DaikinUnit.cSmartHighRW ? DaikinUnit.cBitOn : DaikinUnit.cBitOff);
+                    if (dsiotSmartPowerSave) DaikinDsiotUnit.dsiotAdd(group, DaikinUnit.metaKeyScheduleTimer, "A011", change.smart == DaikinUnit.cEcono ? DaikinUnit.cBitOn : DaikinUnit.cBitOff);
+                    if (dsiotSmartHighRW) DaikinDsiotUnit.dsiotAdd(pairC, DaikinUnit.metaKeyScheduleTimer, DaikinUnit.metaKeyNicemode, change.smart == DaikinUnit.cPowerful ? DaikinUnit.cBitOn : DaikinUnit.cBitOff);
                 }
 
                 // Main-status entries go to the dgc_status path and control entries to its control
@@ -706,9 +705,9 @@ namespace SOLNOTEC.Devices
                 });
                 if (!accepted)
                 {
-                    // A refusal is reported through onWriteRefused as well as by the false result,
+                    // A refusal is reported through onError as well as by the false result,
                     // while a transport failure above only returns false.
-                    this.onWriteRefused?.Invoke(string.Format("{0} <- {1} refused", this.Name, change));
+                    this.onError?.Invoke(string.Format("{0} <- {1} refused", this.Name, change));
                 }
                 return accepted;
             }

@@ -49,15 +49,15 @@ namespace SOLNOTEC.Devices
 
         /// <summary>
         /// Maps cloud mode keys to the base class's mode labels and is looked up both ways, so
-        /// "auto" becomes "HEAT_COOL" and "COOL" becomes "cool".
+        /// "auto" becomes cModeAuto and cModeCool becomes "cool".
         /// </summary>
         private static readonly Dictionary<string, string> onectaModes = new Dictionary<string, string>
         {
-            { "auto", "HEAT_COOL" },
-            { "dry", "DRY" },
-            { "cool", "COOL" },
-            { "heat", "HEAT" },
-            { "fan", "FAN" }
+            { "auto", cModeAuto },
+            { "dry", cModeDry },
+            { "cool", cModeCool },
+            { "heat", cModeHeat },
+            { "fan", cModeFan }
         };
 
         public string deviceId => _deviceId;
@@ -244,10 +244,10 @@ namespace SOLNOTEC.Devices
                     foreach (var option in options?.Select(x => x.Value<string>()) ?? new string[0])
                     {
                         if (option == "auto")
-                            fanSet.Add("HEAT_COOL");
+                            fanSet.Add(cFanAuto);
 
                         if (option == "quiet")
-                            fanSet.Add("QUIET");
+                            fanSet.Add(cQuiet);
                     }
 
                     // Fixed speeds add fanName(1) up to fanName(maxValue), capped at five. A
@@ -264,16 +264,16 @@ namespace SOLNOTEC.Devices
                 if (sawVertical && sawHorizontal)
                     establishSwings(cSwings);
                 else if (sawVertical)
-                    establishSwings(new[] { cSwingAuto, cSwingV });
+                    establishSwings(new[] { cSwingOff, cVertical });
                 else if (sawHorizontal)
-                    establishSwings(new[] { cSwingAuto, cSwingH });
+                    establishSwings(new[] { cSwingOff, cHorizontal });
 
                 var active = modes[modeForParams ?? string.Empty];
                 var mainFanType = (string)active?["fanSpeed"]?["currentMode"]?["value"];
                 if (mainFanType == "auto")
-                    currentFan = "HEAT_COOL";
+                    currentFan = cFanAuto;
                 else if (mainFanType == "quiet")
-                    currentFan = "QUIET";
+                    currentFan = cQuiet;
 
                 else if (mainFanType == "fixed")
                 {
@@ -290,18 +290,18 @@ namespace SOLNOTEC.Devices
                     var h = horizontalSwing != null && horizontalSwing != "stop";
 
                     // Any direction that is not "stop" counts as swinging. Vertical "swing" with
-                    // horizontal "stop" gives cSwingV, and both stopped gives cSwingAuto.
-                    currentSwing = v && h ? cSwingB : v ? cSwingV : h ? cSwingH : cSwingAuto;
+                    // horizontal "stop" gives cVertical, and both stopped gives cSwingOff.
+                    currentSwing = v && h ? cBoth : v ? cVertical : h ? cHorizontal : cSwingOff;
                 }
             }
 
             var powerfulAvailable = climate["powerfulMode"] != null;
             var economyAvailable = climate["econoMode"] != null;
-            establishSmart(economyAvailable, powerfulAvailable);
+            establishSmart(powerfulAvailable, economyAvailable);
 
             string currentSmart = null;
             if (powerfulAvailable || economyAvailable)
-                currentSmart = scalar(climate, "econoMode") == "on" ? cSmartEco : scalar(climate, "powerfulMode") == "on" ? cSmartPwr : cSmartOff;
+                currentSmart = scalar(climate, "econoMode") == "on" ? cEcono : scalar(climate, "powerfulMode") == "on" ? cPowerful : cNormal;
 
             var measured = climate["sensoryData"]?["value"];
             show(onState, currentMode, target,
@@ -314,7 +314,7 @@ namespace SOLNOTEC.Devices
         private bool send(string tier, JToken value, string path)
         {
             // A failed cloud write leaves both the cache and the cooldown untouched.
-            if (!_parent.write(deviceId, embeddedId, tier, value, path)) return false;
+            if (!_parent.patch(deviceId, embeddedId, tier, value, path)) return false;
 
             if (_data != null && embedded("climateControl") is JObject cc && cc[tier] is JObject branch)
             {
@@ -385,10 +385,10 @@ namespace SOLNOTEC.Devices
 
                 if (change.fan != null)
                 {
-                    if (change.fan == "HEAT_COOL")
+                    if (change.fan == cFanAuto)
                         success &= send("fanControl", "auto", $"/operationModes/{targetMode}/fanSpeed/currentMode");
 
-                    else if (change.fan == "QUIET")
+                    else if (change.fan == cQuiet)
                         success &= send("fanControl", "quiet", $"/operationModes/{targetMode}/fanSpeed/currentMode");
 
                     else
@@ -402,21 +402,21 @@ namespace SOLNOTEC.Devices
    
                 if (change.swing != null)
                 {
-                    // Each axis is written only if the unit offered it. cSwingB sets both to
+                    // Each axis is written only if the unit offered it. cBoth sets both to
                     // "swing", and any other value that does not name the axis sets it to "stop".
-                    if (swingModes.ContainsKey(cSwingV))
-                        success &= send("fanControl", change.swing == cSwingV || change.swing == cSwingB ? "swing" : "stop", $"/operationModes/{targetMode}/fanDirection/vertical/currentMode");
+                    if (swingModes.ContainsKey(cVertical))
+                        success &= send("fanControl", change.swing == cVertical || change.swing == cBoth ? "swing" : "stop", $"/operationModes/{targetMode}/fanDirection/vertical/currentMode");
 
-                    if (swingModes.ContainsKey(cSwingH))
-                        success &= send("fanControl", change.swing == cSwingH || change.swing == cSwingB ? "swing" : "stop", $"/operationModes/{targetMode}/fanDirection/horizontal/currentMode");
+                    if (swingModes.ContainsKey(cHorizontal))
+                        success &= send("fanControl", change.swing == cHorizontal || change.swing == cBoth ? "swing" : "stop", $"/operationModes/{targetMode}/fanDirection/horizontal/currentMode");
                 }
 
                 if (change.smart != null)
                 {
-                    if (change.smart == cSmartEco)
+                    if (change.smart == cEcono)
                         success &= send("econoMode", "on", null);
 
-                    else if (change.smart == cSmartPwr)
+                    else if (change.smart == cPowerful)
                         success &= send("powerfulMode", "on", null);
 
                     else

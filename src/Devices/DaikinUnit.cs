@@ -29,6 +29,46 @@ namespace SOLNOTEC.Devices
         public const string cHorizontal = "Horizontal";
         public const string cBoth = "Both";
 
+        // Words of cModes, cFans and cSwings that are also used on their own; the mode words are
+        // case labels, so they are constants.
+        public const string cModeAuto = "Auto";
+        public const string cModeCool = "Cool";
+        public const string cModeHeat = "Heat";
+        public const string cModeFan = "Fan";
+        public const string cModeDry = "Dry";
+        public const string cFanAuto = "Auto";
+        public const string cSwingOff = "Off";
+
+        // Protocol keys. Classic replies: parse() moves the reply's name= field under cInfoOutcome.
+        public const string cInfoOutcome = "outcome";
+        public const string cOutcomeOk = "OK";
+        public const string cOutcomeStepMismatch = "STEP NG";
+        // The kind of a DSIOT unit.
+        public const string kDeviceDsiot = "dsiot";
+        // DSIOT tree: a node's children, its name and value, and a response's code.
+        public const string metaKeyPc = "pc";
+        public const string metaKeyPnLower = "pn";
+        public const string metaKeyValue = "pv";
+        public const string metaKeyCode = "rsc";
+        // DSIOT node names.
+        public const string metaKeyDgcStatus = "dgc_status";
+        public const string metaKeyDgcStatusEx = "dgc_status_ex";
+        public const string metaKeyPowerOp = "power";
+        public const string metaKeyStatusControl = "status";
+        public const string metaKeyEmModeSt = "mode";
+        public const string metaKeyEmObjectX = "edge";
+        public const string metaKeyWlanMac = "mac";
+        public const string metaKeyRevision = "revision";
+        public const string metaKeyModel = "model";
+        public const string metaKeyScheduleTimer = "timer";
+        public const string metaKeyNicemode = "nice";
+        public const string metaKeyTemperature = "temperature";
+        public const string metaKeyRoomTempX2 = "room";
+        // DSIOT flag values; hexBit holds the hex digit of each bit, low bit last.
+        public static readonly string[] hexBit = new string[] { "8", "4", "2", "1" };
+        public const string cBitOn = "01";
+        public const string cBitOff = "00";
+
         public const double cMin = 10d;
         public const double cMax = 32d;
 
@@ -137,9 +177,15 @@ namespace SOLNOTEC.Devices
                 currentTemp, humidity, outdoorTemp, isAvailable);
         }
 
-        internal virtual void set_onConsole(Action<string> consoleCallback)
+        internal virtual void setConsole(Action<string> consoleCallback)
         {
             onConsole = consoleCallback;
+        }
+
+        // releases what the unit holds to reach the device; a subclass with a link drops it here
+        internal virtual void muffle()
+        {
+            if (onConsole != null) { onConsole("DAIKIN:" + Name + ":muffle()"); }
         }
 
         internal virtual void getInfo()

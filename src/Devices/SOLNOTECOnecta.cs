@@ -50,7 +50,7 @@ namespace SOLNOTEC.Devices
         private SOLNOTECPolling                    polling;
 
         /// <summary>
-        /// Actions handed in by units through onEnqueue; the dequeue handler set in Link just
+        /// Actions handed in by units through onWrite; the dequeue handler set in Link just
         /// invokes each one.
         /// </summary>
         private PCQueue<Action>                 queue;
@@ -145,7 +145,7 @@ namespace SOLNOTEC.Devices
             // Builds an OAuth authorization-code request; every value is escaped and null becomes
             // empty. The caller's state travels through the sign-in and comes back to the redirect
             // address unchanged.
-            return idp + "authorize?response_type=code"
+            return idp.TrimEnd('/') + "/authorize?response_type=code"
                 + "&client_id=" + Uri.EscapeDataString(clientId ?? string.Empty)
                 + "&redirect_uri=" + Uri.EscapeDataString(redirectUri ?? string.Empty)
                 + "&scope=" + Uri.EscapeDataString(cScope)
@@ -428,9 +428,9 @@ namespace SOLNOTEC.Devices
             HashSet<string>             seen = new HashSet<string>();
             foreach (JObject device in list.OfType<JObject>())
             {
-                // Devices without the point returned by climateControl, or without an id, are
+                // Devices without the point returned by adapter, or without an id, are
                 // skipped and never added to seen.
-                JObject                 point = DaikinOnectaUnit.climateControl(device);
+                JObject                 point = DaikinOnectaUnit.adapter(device);
                 if (point == null) continue;
                 string                  id = (string)device["id"] ?? string.Empty;
                 if (id == string.Empty) continue;
@@ -439,15 +439,15 @@ namespace SOLNOTEC.Devices
                 DaikinOnectaUnit unit;
                 lock (unitsLock)
                 {
-                    unit = unitList.FirstOrDefault(i => i.id == id);
+                    unit = unitList.FirstOrDefault(i => i.deviceId == id);
                     if (unit == null)
                     {
-                        unit = new DaikinOnectaUnit(this, id, (string)point["name"]);
+                        unit = new DaikinOnectaUnit(this, id, (string)point["embeddedId"]);
                         unit.onConsole = onConsole;
                         unit.onException = onException;
                         unit.onError = onError;
                         unit.onChanged = changed => onUpdate?.Invoke(changed);
-                        unit.onEnqueue = action => queue?.Enqueue(action);
+                        unit.onWrite = action => queue?.Enqueue(action);
                         unitList.Add(unit);
                         added = true;
                     }
@@ -455,14 +455,14 @@ namespace SOLNOTEC.Devices
                 // Comparing ToString before and after update means onUpdate fires only when the
                 // visible state changed; a new unit gets onAdd instead.
                 string                  before = unit.ToString();
-                unit.update(device, false);
+                unit.refresh(device, false);
                 if (added) onAdd?.Invoke(unit);
                 else if (unit.ToString() != before) onUpdate?.Invoke(unit);
             }
             // Walks a snapshot, so units that were known but are missing from this answer are
             // marked unavailable without unitsLock being held. They stay in the list and are
             // flagged again on each poll they are missing from.
-            foreach (DaikinOnectaUnit unit in units.Where(i => !seen.Contains(i.id)))
+            foreach (DaikinOnectaUnit unit in units.Where(i => !seen.Contains(i.deviceId)))
             {
                 unit.isAvailable = false;
                 onUpdate?.Invoke(unit);
