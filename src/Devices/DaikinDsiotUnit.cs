@@ -33,7 +33,8 @@ namespace SOLNOTEC.Devices
         /// </summary>
         public const string cPath = @"dsiot/multireq";
         /// <summary>
-        /// Replaced under _lock by dsiotLink and cleared by the muffle; while it is null every dsiotPost returns null.
+        /// Replaced under _lock by dsiotLink and cleared by muffle; while it is null every dsiotPost
+        /// returns null.
         /// </summary>
         private SOLNOTECHttp dsiotHttp;
         /// <summary>
