@@ -36,6 +36,8 @@ namespace Crestron.DeviceDrivers.SDK
         /// <summary>Paired devices by id, with the category the driver gave each.</summary>
         public IDictionary<string, object> PairedDevices { get; } = new System.Collections.Concurrent.ConcurrentDictionary<string, object>();
         public IDictionary<string, string> Categories { get; } = new System.Collections.Concurrent.ConcurrentDictionary<string, string>();
+        /// <summary>Raised by the driver each time a pass looking for devices ends.</summary>
+        public Action DiscoveryEnded { get; set; }
     }
 }
 

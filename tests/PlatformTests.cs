@@ -1,0 +1,206 @@
+/*
+ * Tests of the driver base through Platform as the host joins it: the form and the values handed
+ * back at the next start, saves, the debug flag file, Dispose, and the rules of the cloud link.
+ * They share files in the working folder (flag and development marker), so they run alone.
+ */
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Crestron.DeviceDrivers.EntityModel;
+using Crestron.DeviceDrivers.EntityModel.Data;
+using Crestron.DeviceDrivers.SDK;
+using Crestron.DeviceDrivers.SDK.EntityModel;
+using Crestron.DeviceDrivers.SDK.EntityModel.Configuration;
+using SOLNOTEC.License;
+using SOLNOTEC.SDK.Daikin.Platform;
+using Xunit;
+
+namespace SOLNOTEC.Tests
+{
+    [CollectionDefinition("platform", DisableParallelization = true)]
+    public class PlatformCollection { }
+
+    [Collection("platform")]
+    public class PlatformTests
+    {
+        private const string cServer = "1/Daikin/C1C_Server";
+        private const string cPolling = "1/PollingSeconds";
+
+        // the host's side: what it hands the driver, the form it shows, the passes it is told of
+        private class Host : IDisposable
+        {
+            public readonly DriverControllerCreationArgs Args = new DriverControllerCreationArgs();
+            public readonly DriverImplementationResources Resources = new DriverImplementationResources();
+            public Platform Driver;
+            public int Passes;
+
+            public Host Start()
+            {
+                Resources.DiscoveryEnded = () => Interlocked.Increment(ref Passes);
+                Driver = new Platform(Args, Resources);
+                return this;
+            }
+
+            public DataDrivenConfigurationController Form { get { return Driver.ConfigurationController; } }
+            public List<ConfigurationItem> Items { get { return Form.Args.Definition.Items; } }
+
+            public Host Set(string key, object value)
+            {
+                Items.Single(i => i.Key == key).Value = value;
+                return this;
+            }
+
+            // the host applies a step with every value the form holds
+            public ConfigurationItemErrors Save(string step)
+            {
+                return Form.ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction.Save, step,
+                    Items.ToDictionary(i => i.Key, i => (DriverEntityValue?)new DriverEntityValue(i.Value)));
+            }
+
+            public void Dispose()
+            {
+                Driver.Dispose();
+            }
+        }
+
+        private static bool until(Func<bool> condition, int seconds = 10)
+        {
+            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > end) { return false; }
+                Thread.Sleep(50);
+            }
+            return true;
+        }
+
+        private static int freePort()
+        {
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        [Fact]
+        public void FormListsBothStepsAndShowsValuesHandedBackAtTheNextStart()
+        {
+            using (Host first = new Host().Start())
+            {
+                Assert.Equal(new[] { "1:_main", "2:_cloud" }, first.Form.Args.Definition.Steps);
+                Assert.Equal(new[] { cServer, cPolling }, first.Items.Where(i => i.StepId == "1:_main" && i.Kind != "Link" && i.Kind != "Choice").Select(i => i.Key));
+                Assert.Equal(new[] { "2/Daikin/C1C_ClientID", "2/Daikin/C1C_ClientSecret", "2/Action/OpenWindow", "2/Daikin/C1C_Token", "2/Daikin/C1C_Cloud", "2/Daikin/C1C_CloudMinutes" },
+                    first.Items.Where(i => i.StepId == "2:_cloud").Select(i => i.Key));
+                Assert.Equal(60L, first.Items.Single(i => i.Key == cPolling).Value);
+                first.Set(cServer, "10.1.2.3").Set(cPolling, 120L);
+
+                Host second = new Host();
+                foreach (ConfigurationItem item in first.Items) { second.Args.Values[item.Key] = new DriverEntityValue(item.Value); }
+                using (second.Start())
+                {
+                    Assert.Equal("10.1.2.3", second.Items.Single(i => i.Key == cServer).Value);
+                    Assert.Equal(120L, second.Items.Single(i => i.Key == cPolling).Value);
+                    Assert.Equal(15L, second.Items.Single(i => i.Key == "2/Daikin/C1C_CloudMinutes").Value);
+                }
+            }
+        }
+
+        [Fact]
+        public void SaveChecksTheAddressesAndLinksNothingWithoutAddressOrCloud()
+        {
+            using (Host host = new Host().Start())
+            {
+                Assert.Null(host.Save("1:_main"));
+                Assert.Null(host.Save("2:_cloud"));
+                Assert.True(until(() => host.Passes == 1));
+                Assert.Empty(host.Resources.PairedDevices);
+                Assert.Empty(host.Form.Stored);
+
+                ConfigurationItemErrors errors = host.Set(cServer, "10.1.2.3, not/an/address").Save("2:_cloud");
+                Assert.Equal(new[] { cServer }, errors.Keys);
+            }
+        }
+
+        [Fact]
+        public void ASecondSaveWithTheSameValuesDoesNotRelink()
+        {
+            using (Host host = new Host().Start())
+            {
+                host.Save("2:_cloud");
+                Assert.True(until(() => host.Passes == 1));
+                host.Save("2:_cloud");
+                Thread.Sleep(300);
+                Assert.Equal(1, host.Passes);
+                host.Set(cPolling, 120L).Save("2:_cloud");
+                Assert.True(until(() => host.Passes == 2));
+            }
+        }
+
+        [Fact]
+        public void DebugFlagFileTurnsTheDriversConsoleOutputOnAndOff()
+        {
+            string flag = Path.Combine(SOLNOTECLicensePaths.cFFlagRoot, typeof(Platform).Assembly.GetName().Name);
+            TextWriter console = Console.Out;
+            StringWriter output = new StringWriter();
+            Console.SetOut(TextWriter.Synchronized(output));
+            try
+            {
+                using (Host host = new Host().Start())
+                {
+                    // a step-1 save traces one line while debug output is on
+                    Func<bool> traced = () =>
+                    {
+                        output.GetStringBuilder().Clear();
+                        host.Save("1:_main");
+                        return output.ToString().Contains("Daikin Platform: SOLNOTEC.SDK.Daikin.Platform.Platform.ApplyConfigurationItems Save 1:_main");
+                    };
+                    Assert.False(traced());
+                    Directory.CreateDirectory(SOLNOTECLicensePaths.cFFlagRoot);
+                    File.WriteAllText(flag, string.Empty);
+                    Assert.True(until(traced));
+                    File.Delete(flag);
+                    Assert.True(until(() => !traced()));
+                }
+            }
+            finally
+            {
+                Console.SetOut(console);
+                File.Delete(flag);
+            }
+        }
+
+        [Theory]
+        [InlineData("0", true)]
+        [InlineData("1", false)]
+        public void TurningTheCloudOnAfterItWasOffResetsTheRefreshToken(string cloudBefore, bool reset)
+        {
+            // the development marker shows the server field, pointed at a port nothing answers on
+            Directory.CreateDirectory(SOLNOTECLicensePaths.cDebugFolder);
+            string marker = Path.Combine(SOLNOTECLicensePaths.cDebugFolder, SOLNOTECLicensePaths.cDebugFolder);
+            File.WriteAllText(marker, string.Empty);
+            try
+            {
+                Host host = new Host();
+                host.Args.Stored["SAVE_1C1C_RefreshToken"] = new DriverEntityValue("old");
+                host.Args.Stored["SAVE_1C1C_ClientID"] = new DriverEntityValue("id");
+                host.Args.Stored["SAVE_1C1C_Cloud"] = new DriverEntityValue(cloudBefore);
+                using (host.Start())
+                {
+                    host.Set("2/Daikin/C1C_ServerIdpUrl", "http://127.0.0.1:" + freePort()).Set("2/Daikin/C1C_ClientID", "id").Set("2/Daikin/C1C_ClientSecret", "secret").Set("2/Daikin/C1C_Cloud", true);
+                    host.Save("2:_cloud");
+                }
+                // Dispose wrote what was queued
+                Assert.Equal(reset, host.Form.Stored.TryGetValue("SAVE_1C1C_RefreshToken", out DriverEntityValue? token) && (string)token?.Value == string.Empty);
+            }
+            finally
+            {
+                File.Delete(marker);
+            }
+        }
+    }
+}
