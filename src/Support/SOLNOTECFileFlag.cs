@@ -27,16 +27,14 @@ namespace SOLNOTEC.Support
             this.name = name;
         }
 
-        /// <summary>Reads the flag, then watches it.</summary>
+        /// <summary>Watches the flag from now on; a file already there sets it at the first check.</summary>
         public void Start()
         {
             lock (gate)
             {
                 if (disposed || timer != null) return;
-                try { isSet = SOLNOTECFile.Exists(folder, name); }
-                catch (Exception e) { onException?.Invoke("SOLNOTECFileFlag.Start " + name, e); }
                 // One-shot timer, armed again after each check, so checks never overlap.
-                timer = new Timer(check, null, cPollMilliseconds, Timeout.Infinite);
+                timer = new Timer(check, null, 0, Timeout.Infinite);
             }
         }
 
