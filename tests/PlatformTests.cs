@@ -7,8 +7,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
+using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Crestron.DeviceDrivers.EntityModel;
 using Crestron.DeviceDrivers.EntityModel.Data;
@@ -16,8 +16,11 @@ using Crestron.DeviceDrivers.SDK;
 using Crestron.DeviceDrivers.SDK.EntityModel;
 using Crestron.DeviceDrivers.SDK.EntityModel.Configuration;
 using SOLNOTEC.License;
+using Newtonsoft.Json.Linq;
 using SOLNOTEC.SDK.Daikin.Platform;
+using SOLNOTEC.SDK.Platform;
 using Xunit;
+using UnitsStandIn = Daikin.StandIn.StandIn;
 
 namespace SOLNOTEC.Tests
 {
@@ -76,15 +79,6 @@ namespace SOLNOTEC.Tests
                 Thread.Sleep(50);
             }
             return true;
-        }
-
-        private static int freePort()
-        {
-            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         [Fact]
@@ -174,15 +168,77 @@ namespace SOLNOTEC.Tests
             }
         }
 
+        // the development marker shows the cloud server field
+        private static string marker()
+        {
+            Directory.CreateDirectory(SOLNOTECLicensePaths.cDebugFolder);
+            string marker = Path.Combine(SOLNOTECLicensePaths.cDebugFolder, SOLNOTECLicensePaths.cDebugFolder);
+            File.WriteAllText(marker, string.Empty);
+            return marker;
+        }
+
+        [Fact]
+        public void AfterDisposeNoWriteReachesAUnit()
+        {
+            int port = UnitsStandIn.FreePort();
+            using (UnitsStandIn units = UnitsStandIn.Start("--classic", port.ToString()))
+            {
+                Host host = new Host().Start();
+                host.Set(cServer, "127.0.0.1:" + port).Save("2:_cloud");
+                Assert.True(until(() => host.Resources.PairedDevices.Count == 1));
+                CPLLCSDKPairedHVAC hvac = (CPLLCSDKPairedHVAC)host.Resources.PairedDevices.Values.Single();
+                hvac.SetMode("Heat");
+                Assert.True(until(() => units.Classic(port)["pow"] == "1" && hvac.Mode == "Heat"));
+                host.Dispose();
+                var before = units.Classic(port);
+                hvac.SetMode("Off");
+                hvac.SetSetpoint(hvac.Setpoint + 1);
+                Thread.Sleep(300);
+                Assert.Equal(before, units.Classic(port));
+            }
+        }
+
+        [Fact]
+        public void ACloudUnitWithTheMacOfALocalUnitIsNotPaired()
+        {
+            int port = UnitsStandIn.FreePort(), cloud = UnitsStandIn.FreePort();
+            string api = "http://127.0.0.1:" + cloud + "/v1/", file = marker();
+            try
+            {
+                using (UnitsStandIn units = UnitsStandIn.Start("--classic", port.ToString(), "--cloud", cloud.ToString(), "--client", "id:secret", "--cloud-unit", "Same", "--cloud-unit", "Other"))
+                using (HttpClient http = new HttpClient())
+                {
+                    Func<string> code = () => Regex.Match(http.GetStringAsync(api + "authorize?response_type=code&client_id=id").Result, "id=\"code\">(\\w+)").Groups[1].Value;
+                    var grant = new Dictionary<string, string> { ["grant_type"] = "authorization_code", ["code"] = code(), ["client_id"] = "id", ["client_secret"] = "secret" };
+                    string access = (string)JObject.Parse(http.PostAsync(api + "token", new FormUrlEncodedContent(grant)).Result.Content.ReadAsStringAsync().Result)["access_token"];
+                    // the cloud's first unit takes the local unit's MAC
+                    HttpRequestMessage patch = new HttpRequestMessage(HttpMethod.Patch, api + "gateway-devices/" + units.CloudDevices()[0]["id"] + "/management-points/gateway/characteristics/macAddress");
+                    patch.Headers.Add("Authorization", "Bearer " + access);
+                    patch.Content = new StringContent(new JObject { ["value"] = string.Format("02:00:00:01:{0:X2}:{1:X2}", port >> 8, port & 0xFF) }.ToString());
+                    Assert.True(http.SendAsync(patch).Result.IsSuccessStatusCode);
+
+                    using (Host host = new Host().Start())
+                    {
+                        host.Set(cServer, "127.0.0.1:" + port).Set("2/Daikin/C1C_ServerIdpUrl", "http://127.0.0.1:" + cloud).Set("2/Daikin/C1C_ClientID", "id").Set("2/Daikin/C1C_ClientSecret", "secret");
+                        Assert.Null(host.Set("2/Daikin/C1C_Token", code()).Set("2/Daikin/C1C_Cloud", true).Save("2:_cloud"));
+                        Assert.True(until(() => host.Resources.PairedDevices.Count == 2));
+                        Assert.Equal(new[] { "Classic " + port, "Other" }, host.Resources.PairedDevices.Values.Cast<CPLLCSDKPairedHVAC>().Select(d => d.Name).OrderBy(n => n));
+                    }
+                }
+            }
+            finally
+            {
+                File.Delete(file);
+            }
+        }
+
         [Theory]
         [InlineData("0", true)]
         [InlineData("1", false)]
         public void TurningTheCloudOnAfterItWasOffResetsTheRefreshToken(string cloudBefore, bool reset)
         {
-            // the development marker shows the server field, pointed at a port nothing answers on
-            Directory.CreateDirectory(SOLNOTECLicensePaths.cDebugFolder);
-            string marker = Path.Combine(SOLNOTECLicensePaths.cDebugFolder, SOLNOTECLicensePaths.cDebugFolder);
-            File.WriteAllText(marker, string.Empty);
+            // the server field points at a port nothing answers on
+            string file = marker();
             try
             {
                 Host host = new Host();
@@ -191,7 +247,7 @@ namespace SOLNOTEC.Tests
                 host.Args.Stored["SAVE_1C1C_Cloud"] = new DriverEntityValue(cloudBefore);
                 using (host.Start())
                 {
-                    host.Set("2/Daikin/C1C_ServerIdpUrl", "http://127.0.0.1:" + freePort()).Set("2/Daikin/C1C_ClientID", "id").Set("2/Daikin/C1C_ClientSecret", "secret").Set("2/Daikin/C1C_Cloud", true);
+                    host.Set("2/Daikin/C1C_ServerIdpUrl", "http://127.0.0.1:" + UnitsStandIn.FreePort()).Set("2/Daikin/C1C_ClientID", "id").Set("2/Daikin/C1C_ClientSecret", "secret").Set("2/Daikin/C1C_Cloud", true);
                     host.Save("2:_cloud");
                 }
                 // Dispose wrote what was queued
@@ -199,7 +255,7 @@ namespace SOLNOTEC.Tests
             }
             finally
             {
-                File.Delete(marker);
+                File.Delete(file);
             }
         }
     }

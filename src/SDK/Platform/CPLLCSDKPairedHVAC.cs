@@ -76,14 +76,12 @@ namespace SOLNOTEC.SDK.Platform
         public void SetMode(string mode)
         {
             trace("SetMode " + mode);
-            if (platform.isDisposed) { return; }
             device.sendModeCommand(mode);
         }
 
         public void SetSetpoint(double value)
         {
             trace("SetSetpoint " + value);
-            if (platform.isDisposed) { return; }
             switch (device.acMode)
             {
                 case "Heat": device.setHeatTemp(value); break;
@@ -95,21 +93,18 @@ namespace SOLNOTEC.SDK.Platform
         public void SetFan(string fan)
         {
             trace("SetFan " + fan);
-            if (platform.isDisposed) { return; }
             device.sendFanCommand(fan);
         }
 
         public void SetSwing(string swing)
         {
             trace("SetSwing " + swing);
-            if (platform.isDisposed) { return; }
             device.sendSwingCommand(swing);
         }
 
         public void SetSmart(string smart)
         {
             trace("SetSmart " + smart);
-            if (platform.isDisposed) { return; }
             device.sendSmartCommand(smart);
         }
 

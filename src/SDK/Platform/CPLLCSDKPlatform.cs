@@ -30,7 +30,6 @@ namespace SOLNOTEC.SDK.Platform
         private const int cLinkWaitMilliseconds = 30000;
 
         private readonly DriverImplementationResources resources;
-        private readonly SOLNOTECBaseDevice platform;
         private readonly string name;
         private readonly IDictionary<string, DriverEntityValue?> items;
         private readonly IDictionary<string, DriverEntityValue?> restore;
@@ -42,12 +41,11 @@ namespace SOLNOTEC.SDK.Platform
         private ConfigurationItemErrors errors;
         private readonly List<string> links = new List<string>();
         private readonly List<Thread> threads = new List<Thread>();
-        private volatile bool disposed;
+        private bool disposed;
 
         public CPLLCSDKPlatform(DriverControllerCreationArgs args, DriverImplementationResources resources, SOLNOTECBaseDevice platform, string typeName, string name)
         {
             this.resources = resources;
-            this.platform = platform;
             this.name = name;
             items = new ConcurrentDictionary<string, DriverEntityValue?>(args.Values);
             restore = args.Stored;
@@ -63,12 +61,6 @@ namespace SOLNOTEC.SDK.Platform
 
         // the key of the last link that ran
         protected string linkedKey { get; private set; }
-
-        // true once Dispose began; paired devices then take no more commands
-        internal bool isDisposed
-        {
-            get { return disposed; }
-        }
 
         protected internal void toConsole(string message)
         {
