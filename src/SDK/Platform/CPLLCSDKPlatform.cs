@@ -37,7 +37,7 @@ namespace SOLNOTEC.SDK.Platform
         private CPLLCIO io;
 
         // guards errors, links and threads
-        private readonly object errorsLock = new object();
+        private readonly object stateLock = new object();
         private ConfigurationItemErrors errors;
         private readonly List<string> links = new List<string>();
         private readonly List<Thread> threads = new List<Thread>();
@@ -128,7 +128,7 @@ namespace SOLNOTEC.SDK.Platform
         protected void invalidOption(string key, string message)
         {
             onConsole?.Invoke($"CPLLCSDKPlatform.invalidOption {key} {message}");
-            lock (errorsLock)
+            lock (stateLock)
             {
                 if (errors == null) { errors = new ConfigurationItemErrors(); }
                 errors[key] = message;
@@ -138,7 +138,7 @@ namespace SOLNOTEC.SDK.Platform
         // the errors raised since the apply began, null when there are none
         protected ConfigurationItemErrors handleApplyConfigurationItemsReturn()
         {
-            lock (errorsLock)
+            lock (stateLock)
             {
                 if (errors == null || errors.Count == 0) { return null; }
                 ConfigurationItemErrors copy = new ConfigurationItemErrors();
@@ -161,7 +161,7 @@ namespace SOLNOTEC.SDK.Platform
                 {
                     onException("CPLLCSDKPlatform.linkInBackground", exception);
                 }
-                lock (errorsLock)
+                lock (stateLock)
                 {
                     links.Remove(key);
                     linkedKey = key;
@@ -169,7 +169,7 @@ namespace SOLNOTEC.SDK.Platform
             });
             thread.IsBackground = true;
             thread.Name = name + " link";
-            lock (errorsLock)
+            lock (stateLock)
             {
                 if (disposed) { return; }
                 links.Add(key);
@@ -182,7 +182,7 @@ namespace SOLNOTEC.SDK.Platform
         // the keys of the links running now
         protected ICollection<string> cachedLinks()
         {
-            lock (errorsLock)
+            lock (stateLock)
             {
                 return links.ToList();
             }
@@ -205,7 +205,7 @@ namespace SOLNOTEC.SDK.Platform
         protected virtual ConfigurationItemErrors ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction action, string stepId, IDictionary<string, DriverEntityValue?> values)
         {
             onConsole?.Invoke($"CPLLCSDKPlatform.ApplyConfigurationItems {action} {stepId}");
-            lock (errorsLock)
+            lock (stateLock)
             {
                 errors = null;
             }
@@ -240,7 +240,7 @@ namespace SOLNOTEC.SDK.Platform
         {
             onConsole?.Invoke("CPLLCSDKPlatform.Dispose");
             List<Thread> running;
-            lock (errorsLock)
+            lock (stateLock)
             {
                 disposed = true;
                 running = threads.ToList();
