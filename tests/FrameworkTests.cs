@@ -26,7 +26,7 @@ namespace SOLNOTEC.Tests
     [CollectionDefinition("files", DisableParallelization = true)]
     public class FilesCollection { }
 
-    public class FrameworkNameTests
+    public class FrameworkTests
     {
         [Fact]
         public void NamesParseBackWithTheirMarkers()
@@ -64,7 +64,7 @@ namespace SOLNOTEC.Tests
         [Fact]
         public void ManifestGivesVersionAndLicenceSetting()
         {
-            Assembly driver = typeof(SOLNOTECLicenseFiles).Assembly, own = typeof(FrameworkNameTests).Assembly;
+            Assembly driver = typeof(SOLNOTECLicenseFiles).Assembly, own = typeof(FrameworkTests).Assembly;
             Assert.Equal("1", driverVersion(driver));
             Assert.Null(licenseRequired(driver));
             Assert.Equal("", driverVersion(own));
