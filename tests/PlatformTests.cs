@@ -21,10 +21,7 @@ using Xunit;
 
 namespace SOLNOTEC.Tests
 {
-    [CollectionDefinition("platform", DisableParallelization = true)]
-    public class PlatformCollection { }
-
-    [Collection("platform")]
+    [Collection("files")]
     public class PlatformTests
     {
         private const string cServer = "1/Daikin/C1C_Server";

@@ -26,13 +26,21 @@ namespace SOLNOTEC.Tests
         public readonly DriverControllerCreationArgs Args = new DriverControllerCreationArgs();
         public readonly DriverImplementationResources Resources = new DriverImplementationResources();
         public Platform Driver;
+        private Observed observed;
         public int Passes;
 
         public TestHost Start()
         {
             Resources.DiscoveryEnded = () => Interlocked.Increment(ref Passes);
-            Driver = new Platform(Args, Resources);
+            Driver = observed = new Observed(Args, Resources);
             return this;
+        }
+
+        // Platform, as the host sees it, and whether a link it started still runs
+        private class Observed : Platform
+        {
+            public Observed(DriverControllerCreationArgs args, DriverImplementationResources resources) : base(args, resources) { }
+            public bool linking { get { return cachedLinks().Count > 0; } }
         }
 
         public DataDrivenConfigurationController Form { get { return Driver.ConfigurationController; } }
@@ -45,11 +53,14 @@ namespace SOLNOTEC.Tests
             return this;
         }
 
-        // the host applies a step with every value the form holds
+        // the host applies a step with every value the form holds; a user saves again only after
+        // the link that the save started has run
         public ConfigurationItemErrors Save(string step)
         {
-            return Form.ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction.Save, step,
+            ConfigurationItemErrors errors = Form.ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction.Save, step,
                 Items.ToDictionary(i => i.Key, i => (DriverEntityValue?)new DriverEntityValue(i.Value)));
+            until(() => !observed.linking);
+            return errors;
         }
 
         public string Stored(string name)
