@@ -24,10 +24,7 @@ using UnitsStandIn = Daikin.StandIn.StandIn;
 
 namespace SOLNOTEC.Tests
 {
-    [CollectionDefinition("platform", DisableParallelization = true)]
-    public class PlatformCollection { }
-
-    [Collection("platform")]
+    [Collection("files")]
     public class PlatformTests
     {
         private const string cServer = "1/Daikin/C1C_Server";
