@@ -1,7 +1,7 @@
 /*
  * Tests of the driver base through Platform as the host joins it: the form and the values handed
  * back at the next start, saves, the debug flag file, Dispose, and the rules of the cloud link.
- * They share files in the working folder (flag and development marker), so they run alone.
+ * They share files in the working folder (flag and development marker): "files" collection.
  */
 using System;
 using System.Collections.Generic;
@@ -10,16 +10,14 @@ using System.Linq;
 using System.Net.Http;
 using System.Text.RegularExpressions;
 using System.Threading;
-using Crestron.DeviceDrivers.EntityModel;
 using Crestron.DeviceDrivers.EntityModel.Data;
-using Crestron.DeviceDrivers.SDK;
-using Crestron.DeviceDrivers.SDK.EntityModel;
 using Crestron.DeviceDrivers.SDK.EntityModel.Configuration;
-using SOLNOTEC.License;
 using Newtonsoft.Json.Linq;
+using SOLNOTEC.License;
 using SOLNOTEC.SDK.Daikin.Platform;
 using SOLNOTEC.SDK.Platform;
 using Xunit;
+using static SOLNOTEC.Tests.TestHost;
 using UnitsStandIn = Daikin.StandIn.StandIn;
 
 namespace SOLNOTEC.Tests
@@ -27,61 +25,12 @@ namespace SOLNOTEC.Tests
     [Collection("files")]
     public class PlatformTests
     {
-        private const string cServer = "1/Daikin/C1C_Server";
         private const string cPolling = "1/PollingSeconds";
-
-        // the host's side: what it hands the driver, the form it shows, the passes it is told of
-        private class Host : IDisposable
-        {
-            public readonly DriverControllerCreationArgs Args = new DriverControllerCreationArgs();
-            public readonly DriverImplementationResources Resources = new DriverImplementationResources();
-            public Platform Driver;
-            public int Passes;
-
-            public Host Start()
-            {
-                Resources.DiscoveryEnded = () => Interlocked.Increment(ref Passes);
-                Driver = new Platform(Args, Resources);
-                return this;
-            }
-
-            public DataDrivenConfigurationController Form { get { return Driver.ConfigurationController; } }
-            public List<ConfigurationItem> Items { get { return Form.Args.Definition.Items; } }
-
-            public Host Set(string key, object value)
-            {
-                Items.Single(i => i.Key == key).Value = value;
-                return this;
-            }
-
-            // the host applies a step with every value the form holds
-            public ConfigurationItemErrors Save(string step)
-            {
-                return Form.ApplyConfigurationItems(DataDrivenConfigurationController.ApplyConfigurationAction.Save, step,
-                    Items.ToDictionary(i => i.Key, i => (DriverEntityValue?)new DriverEntityValue(i.Value)));
-            }
-
-            public void Dispose()
-            {
-                Driver.Dispose();
-            }
-        }
-
-        private static bool until(Func<bool> condition, int seconds = 10)
-        {
-            DateTime end = DateTime.UtcNow.AddSeconds(seconds);
-            while (!condition())
-            {
-                if (DateTime.UtcNow > end) { return false; }
-                Thread.Sleep(50);
-            }
-            return true;
-        }
 
         [Fact]
         public void FormListsBothStepsAndShowsValuesHandedBackAtTheNextStart()
         {
-            using (Host first = new Host().Start())
+            using (TestHost first = new TestHost().Start())
             {
                 Assert.Equal(new[] { "1:_main", "2:_cloud" }, first.Form.Args.Definition.Steps);
                 Assert.Equal(new[] { cServer, cPolling }, first.Items.Where(i => i.StepId == "1:_main" && i.Kind != "Link" && i.Kind != "Choice").Select(i => i.Key));
@@ -90,7 +39,7 @@ namespace SOLNOTEC.Tests
                 Assert.Equal(60L, first.Items.Single(i => i.Key == cPolling).Value);
                 first.Set(cServer, "10.1.2.3").Set(cPolling, 120L);
 
-                Host second = new Host();
+                TestHost second = new TestHost();
                 foreach (ConfigurationItem item in first.Items) { second.Args.Values[item.Key] = new DriverEntityValue(item.Value); }
                 using (second.Start())
                 {
@@ -104,11 +53,11 @@ namespace SOLNOTEC.Tests
         [Fact]
         public void SaveChecksTheAddressesAndLinksNothingWithoutAddressOrCloud()
         {
-            using (Host host = new Host().Start())
+            using (TestHost host = new TestHost().Start())
             {
                 Assert.Null(host.Save("1:_main"));
                 Assert.Null(host.Save("2:_cloud"));
-                Assert.True(until(() => host.Passes == 1));
+                Assert.Equal(1, host.Passes);
                 Assert.Empty(host.Resources.PairedDevices);
                 Assert.Empty(host.Form.Stored);
 
@@ -120,15 +69,14 @@ namespace SOLNOTEC.Tests
         [Fact]
         public void ASecondSaveWithTheSameValuesDoesNotRelink()
         {
-            using (Host host = new Host().Start())
+            using (TestHost host = new TestHost().Start())
             {
+                // a save returns once the link it started has run
                 host.Save("2:_cloud");
-                Assert.True(until(() => host.Passes == 1));
                 host.Save("2:_cloud");
-                Thread.Sleep(300);
                 Assert.Equal(1, host.Passes);
                 host.Set(cPolling, 120L).Save("2:_cloud");
-                Assert.True(until(() => host.Passes == 2));
+                Assert.Equal(2, host.Passes);
             }
         }
 
@@ -141,7 +89,7 @@ namespace SOLNOTEC.Tests
             Console.SetOut(TextWriter.Synchronized(output));
             try
             {
-                using (Host host = new Host().Start())
+                using (TestHost host = new TestHost().Start())
                 {
                     // a step-1 save traces one line while debug output is on
                     Func<bool> traced = () =>
@@ -165,32 +113,23 @@ namespace SOLNOTEC.Tests
             }
         }
 
-        // the development marker shows the cloud server field
-        private static string marker()
-        {
-            Directory.CreateDirectory(SOLNOTECLicensePaths.cDebugFolder);
-            string marker = Path.Combine(SOLNOTECLicensePaths.cDebugFolder, SOLNOTECLicensePaths.cDebugFolder);
-            File.WriteAllText(marker, string.Empty);
-            return marker;
-        }
-
         [Fact]
         public void AfterDisposeNoWriteReachesAUnit()
         {
             int port = UnitsStandIn.FreePort();
             using (UnitsStandIn units = UnitsStandIn.Start("--classic", port.ToString()))
             {
-                Host host = new Host().Start();
+                TestHost host = new TestHost().Start();
                 host.Set(cServer, "127.0.0.1:" + port).Save("2:_cloud");
-                Assert.True(until(() => host.Resources.PairedDevices.Count == 1));
-                CPLLCSDKPairedHVAC hvac = (CPLLCSDKPairedHVAC)host.Resources.PairedDevices.Values.Single();
+                CPLLCSDKPairedHVAC hvac = host.Paired.Single();
                 hvac.SetMode("Heat");
                 Assert.True(until(() => units.Classic(port)["pow"] == "1" && hvac.Mode == "Heat"));
                 host.Dispose();
                 var before = units.Classic(port);
                 hvac.SetMode("Off");
                 hvac.SetSetpoint(hvac.Setpoint + 1);
-                Thread.Sleep(300);
+                // a write before Dispose reaches the unit in well under this
+                Thread.Sleep(1000);
                 Assert.Equal(before, units.Classic(port));
             }
         }
@@ -199,33 +138,26 @@ namespace SOLNOTEC.Tests
         public void ACloudUnitWithTheMacOfALocalUnitIsNotPaired()
         {
             int port = UnitsStandIn.FreePort(), cloud = UnitsStandIn.FreePort();
-            string api = "http://127.0.0.1:" + cloud + "/v1/", file = marker();
-            try
+            string api = "http://127.0.0.1:" + cloud + "/v1/";
+            using (marker())
+            using (UnitsStandIn units = UnitsStandIn.Start("--classic", port.ToString(), "--cloud", cloud.ToString(), "--client", "id:secret", "--cloud-unit", "Same", "--cloud-unit", "Other"))
+            using (HttpClient http = new HttpClient())
             {
-                using (UnitsStandIn units = UnitsStandIn.Start("--classic", port.ToString(), "--cloud", cloud.ToString(), "--client", "id:secret", "--cloud-unit", "Same", "--cloud-unit", "Other"))
-                using (HttpClient http = new HttpClient())
-                {
-                    Func<string> code = () => Regex.Match(http.GetStringAsync(api + "authorize?response_type=code&client_id=id").Result, "id=\"code\">(\\w+)").Groups[1].Value;
-                    var grant = new Dictionary<string, string> { ["grant_type"] = "authorization_code", ["code"] = code(), ["client_id"] = "id", ["client_secret"] = "secret" };
-                    string access = (string)JObject.Parse(http.PostAsync(api + "token", new FormUrlEncodedContent(grant)).Result.Content.ReadAsStringAsync().Result)["access_token"];
-                    // the cloud's first unit takes the local unit's MAC
-                    HttpRequestMessage patch = new HttpRequestMessage(HttpMethod.Patch, api + "gateway-devices/" + units.CloudDevices()[0]["id"] + "/management-points/gateway/characteristics/macAddress");
-                    patch.Headers.Add("Authorization", "Bearer " + access);
-                    patch.Content = new StringContent(new JObject { ["value"] = string.Format("02:00:00:01:{0:X2}:{1:X2}", port >> 8, port & 0xFF) }.ToString());
-                    Assert.True(http.SendAsync(patch).Result.IsSuccessStatusCode);
+                Func<string> code = () => Regex.Match(http.GetStringAsync(api + "authorize?response_type=code&client_id=id").Result, "id=\"code\">(\\w+)").Groups[1].Value;
+                var grant = new Dictionary<string, string> { ["grant_type"] = "authorization_code", ["code"] = code(), ["client_id"] = "id", ["client_secret"] = "secret" };
+                string access = (string)JObject.Parse(http.PostAsync(api + "token", new FormUrlEncodedContent(grant)).Result.Content.ReadAsStringAsync().Result)["access_token"];
+                // the cloud's first unit takes the local unit's MAC
+                HttpRequestMessage patch = new HttpRequestMessage(HttpMethod.Patch, api + "gateway-devices/" + units.CloudDevices()[0]["id"] + "/management-points/gateway/characteristics/macAddress");
+                patch.Headers.Add("Authorization", "Bearer " + access);
+                patch.Content = new StringContent(new JObject { ["value"] = string.Format("02:00:00:01:{0:X2}:{1:X2}", port >> 8, port & 0xFF) }.ToString());
+                Assert.True(http.SendAsync(patch).Result.IsSuccessStatusCode);
 
-                    using (Host host = new Host().Start())
-                    {
-                        host.Set(cServer, "127.0.0.1:" + port).Set("2/Daikin/C1C_ServerIdpUrl", "http://127.0.0.1:" + cloud).Set("2/Daikin/C1C_ClientID", "id").Set("2/Daikin/C1C_ClientSecret", "secret");
-                        Assert.Null(host.Set("2/Daikin/C1C_Token", code()).Set("2/Daikin/C1C_Cloud", true).Save("2:_cloud"));
-                        Assert.True(until(() => host.Resources.PairedDevices.Count == 2));
-                        Assert.Equal(new[] { "Classic " + port, "Other" }, host.Resources.PairedDevices.Values.Cast<CPLLCSDKPairedHVAC>().Select(d => d.Name).OrderBy(n => n));
-                    }
+                using (TestHost host = new TestHost().Start())
+                {
+                    host.Set(cServer, "127.0.0.1:" + port).Set("2/Daikin/C1C_ServerIdpUrl", "http://127.0.0.1:" + cloud).Set("2/Daikin/C1C_ClientID", "id").Set("2/Daikin/C1C_ClientSecret", "secret");
+                    Assert.Null(host.Set("2/Daikin/C1C_Token", code()).Set("2/Daikin/C1C_Cloud", true).Save("2:_cloud"));
+                    Assert.Equal(new[] { "Classic " + port, "Other" }, host.Paired.Select(d => d.Name));
                 }
-            }
-            finally
-            {
-                File.Delete(file);
             }
         }
 
@@ -235,10 +167,9 @@ namespace SOLNOTEC.Tests
         public void TurningTheCloudOnAfterItWasOffResetsTheRefreshToken(string cloudBefore, bool reset)
         {
             // the server field points at a port nothing answers on
-            string file = marker();
-            try
+            using (marker())
             {
-                Host host = new Host();
+                TestHost host = new TestHost();
                 host.Args.Stored["SAVE_1C1C_RefreshToken"] = new DriverEntityValue("old");
                 host.Args.Stored["SAVE_1C1C_ClientID"] = new DriverEntityValue("id");
                 host.Args.Stored["SAVE_1C1C_Cloud"] = new DriverEntityValue(cloudBefore);
@@ -248,11 +179,7 @@ namespace SOLNOTEC.Tests
                     host.Save("2:_cloud");
                 }
                 // Dispose wrote what was queued
-                Assert.Equal(reset, host.Form.Stored.TryGetValue("SAVE_1C1C_RefreshToken", out DriverEntityValue? token) && (string)token?.Value == string.Empty);
-            }
-            finally
-            {
-                File.Delete(file);
+                Assert.Equal(reset, host.Stored("SAVE_1C1C_RefreshToken") == string.Empty);
             }
         }
     }

@@ -49,7 +49,8 @@ namespace SOLNOTEC.SDK.Platform
             this.name = name;
             items = new ConcurrentDictionary<string, DriverEntityValue?>(args.Values);
             restore = args.Stored;
-            debugSwitch = new SOLNOTECDebugSwitch(GetType().Assembly, name, false);
+            // the driver's assembly, which this base is built into, names the flag file
+            debugSwitch = new SOLNOTECDebugSwitch(typeof(CPLLCSDKPlatform).Assembly, name, false);
             debugSwitch.onException = (message, exception) => onException(message, exception);
             debugSwitch.onChanged = (on) => handleDebug();
             debugSwitch.Start();
