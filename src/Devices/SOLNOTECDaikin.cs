@@ -160,12 +160,11 @@ namespace SOLNOTEC.Devices
                     }
                     pollAll();
                     isLinked = true;
-                    if (!disposed)
-                    {
-                        SOLNOTECPolling poll = new SOLNOTECPolling { onConsole = onConsole, onException = onException, onTimedout = pollAll };
-                        polling = poll;
-                        poll.Start(pollingSeconds);
-                    }
+                    SOLNOTECPolling poll = new SOLNOTECPolling { onConsole = onConsole, onException = onException, onTimedout = pollAll };
+                    polling = poll;
+                    poll.Start(pollingSeconds);
+                    // Dispose does not wait for Link, so a schedule it may have missed is stopped here
+                    if (disposed) { poll.Dispose(); polling = null; }
                 }
                 catch (Exception ex) { onException?.Invoke("SOLNOTECDaikin Link", ex); }
                 onEnd?.Invoke();
