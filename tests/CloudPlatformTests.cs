@@ -6,8 +6,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Text.RegularExpressions;
 using Crestron.DeviceDrivers.EntityModel.Data;
 using Crestron.DeviceDrivers.SDK.EntityModel.Configuration;
 using Newtonsoft.Json.Linq;
@@ -33,11 +31,7 @@ namespace SOLNOTEC.Tests
         // the code the page behind the Obtain link shows
         private static string obtain(TestHost host)
         {
-            using (var http = new HttpClient())
-            {
-                string page = http.GetStringAsync((string)host.Items.Single(i => i.Key == "2/Action/OpenWindow").Value).Result;
-                return Regex.Match(page, "<code id=\"code\">(.*?)</code>").Groups[1].Value;
-            }
+            return codeAt((string)host.Items.Single(i => i.Key == "2/Action/OpenWindow").Value);
         }
 
         [Fact]

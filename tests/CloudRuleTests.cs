@@ -6,8 +6,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.Http;
-using System.Text.RegularExpressions;
 using SOLNOTEC.Devices;
 using Xunit;
 using UnitsStandIn = Daikin.StandIn.StandIn;
@@ -16,14 +14,9 @@ namespace SOLNOTEC.Tests
 {
     public class CloudRuleTests
     {
-        // the one-time code the stand-in's sign-in page shows for the client
-        internal static string signInCode(string url, string client)
+        private static string signInCode(string url, string client)
         {
-            using (var http = new HttpClient())
-            {
-                string page = http.GetStringAsync(url + "/v1/authorize?response_type=code&client_id=" + client).Result;
-                return Regex.Match(page, "<code id=\"code\">(.*?)</code>").Groups[1].Value;
-            }
+            return TestHost.codeAt(url + "/v1/authorize?response_type=code&client_id=" + client);
         }
 
         private static SOLNOTECOnecta client(string url, string refreshToken, List<string> said)

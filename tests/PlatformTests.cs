@@ -143,7 +143,7 @@ namespace SOLNOTEC.Tests
             using (UnitsStandIn units = UnitsStandIn.Start("--classic", port.ToString(), "--cloud", cloud.ToString(), "--client", "id:secret", "--cloud-unit", "Same", "--cloud-unit", "Other"))
             using (HttpClient http = new HttpClient())
             {
-                Func<string> code = () => Regex.Match(http.GetStringAsync(api + "authorize?response_type=code&client_id=id").Result, "id=\"code\">(\\w+)").Groups[1].Value;
+                Func<string> code = () => TestHost.codeAt(api + "authorize?response_type=code&client_id=id");
                 var grant = new Dictionary<string, string> { ["grant_type"] = "authorization_code", ["code"] = code(), ["client_id"] = "id", ["client_secret"] = "secret" };
                 string access = (string)JObject.Parse(http.PostAsync(api + "token", new FormUrlEncodedContent(grant)).Result.Content.ReadAsStringAsync().Result)["access_token"];
                 // the cloud's first unit takes the local unit's MAC

@@ -12,31 +12,17 @@ using System.Net.Sockets;
 using System.Threading;
 using SOLNOTEC.Support;
 using Xunit;
+using UnitsStandIn = Daikin.StandIn.StandIn;
 
 namespace SOLNOTEC.Tests
 {
     public class SupportTests
     {
-        private static void waitFor(Func<bool> condition)
-        {
-            for (int i = 0; i < 100 && !condition(); i++) Thread.Sleep(50);
-            Assert.True(condition());
-        }
-
-        private static int freePort()
-        {
-            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            return port;
-        }
-
         // Answers /…/status/CODE with CODE; the body tells what the request carried.
         private static HttpListener serve(out string url)
         {
             HttpListener listener = new HttpListener();
-            url = "http://127.0.0.1:" + freePort() + "/";
+            url = "http://127.0.0.1:" + UnitsStandIn.FreePort() + "/";
             listener.Prefixes.Add(url);
             listener.Start();
             new Thread(() =>
@@ -85,7 +71,7 @@ namespace SOLNOTEC.Tests
             }
             using (SOLNOTECHttp http = new SOLNOTECHttp(false, true))
             {
-                http.Link("http://127.0.0.1:" + freePort() + "/", 5, "Daikin/V1");
+                http.Link("http://127.0.0.1:" + UnitsStandIn.FreePort() + "/", 5, "Daikin/V1");
                 Assert.Equal(string.Empty, http.getString("aircon/x", 2));
                 Assert.False(http.Answered);
                 Assert.Equal(0, http.Status);
@@ -129,11 +115,11 @@ namespace SOLNOTEC.Tests
             using (SOLNOTECPolling polling = new SOLNOTECPolling { onTimedout = () => Interlocked.Increment(ref calls) })
             {
                 polling.Start(0.05);
-                waitFor(() => calls >= 3);
+                Assert.True(TestHost.until(() => calls >= 3, 5));
                 polling.Start(3600);
                 int before = calls;
                 polling.PollNow();
-                waitFor(() => calls == before + 1);
+                Assert.True(TestHost.until(() => calls == before + 1, 5));
             }
         }
 
@@ -171,9 +157,9 @@ namespace SOLNOTEC.Tests
                 flag.Start();
                 Assert.False(flag.isSet);
                 SOLNOTECFile.WriteAtomic(folder, "debug", string.Empty);
-                waitFor(() => flag.isSet && changes.SequenceEqual(new[] { true }));
+                Assert.True(TestHost.until(() => flag.isSet && changes.SequenceEqual(new[] { true }), 5));
                 SOLNOTECFile.Delete(folder, "debug");
-                waitFor(() => !flag.isSet && changes.SequenceEqual(new[] { true, false }));
+                Assert.True(TestHost.until(() => !flag.isSet && changes.SequenceEqual(new[] { true, false }), 5));
             }
             Directory.Delete(folder, true);
         }

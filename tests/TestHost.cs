@@ -84,6 +84,15 @@ namespace SOLNOTEC.Tests
             return true;
         }
 
+        // the one-time code the cloud stand-in's sign-in page at the link shows
+        public static string codeAt(string link)
+        {
+            using (var http = new System.Net.Http.HttpClient())
+            {
+                return System.Text.RegularExpressions.Regex.Match(http.GetStringAsync(link).Result, "<code id=\"code\">(.*?)</code>").Groups[1].Value;
+            }
+        }
+
         // the development marker, which shows the cloud server field; dispose removes it
         public static IDisposable marker()
         {
