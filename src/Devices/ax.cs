@@ -4,6 +4,7 @@
  */
 namespace SOLNOTEC.Devices
 {
+#pragma warning disable CS8981 // the name its callers use
     internal static class ax
     {
         internal static string os(int id)
@@ -11,4 +12,5 @@ namespace SOLNOTEC.Devices
             return string.Empty;
         }
     }
+#pragma warning restore CS8981
 }
