@@ -71,13 +71,18 @@ namespace SOLNOTEC.Devices
         {
             onConsole?.Invoke("SOLNOTECDaikin checkLogins " + text);
             var logins = new Dictionary<string, string>();
-            foreach (string entry in (text ?? string.Empty).Split(cSeparators, StringSplitOptions.RemoveEmptyEntries))
+            foreach (string entry in split(text))
             {
                 int at = entry.LastIndexOf('@');
                 string address = entry.Substring(at + 1);
                 if (isAddress(address)) { logins[address] = at < 0 ? string.Empty : entry.Substring(0, at); }
             }
             return logins;
+        }
+
+        private static string[] split(string text)
+        {
+            return (text ?? string.Empty).Split(cSeparators, StringSplitOptions.RemoveEmptyEntries);
         }
 
         // host[:port], the host an IPv4 address or a name that is not all digits and dots
@@ -138,7 +143,7 @@ namespace SOLNOTEC.Devices
                         queue.onDequeued = action => action();
                     }
                     Dictionary<string, string> logins = checkLogins(text);
-                    if (logins.Count != (text ?? string.Empty).Split(cSeparators, StringSplitOptions.RemoveEmptyEntries).Length)
+                    if (logins.Count != split(text).Length)
                     {
                         onInvalidIP?.Invoke();
                     }

@@ -9,21 +9,23 @@ namespace SOLNOTEC.SDK.Extension
 {
     public class CPLLCSDKExtensionUIButtonList
     {
-        public object Panel { get; }
-        public string CoverType { get; }
-        public int Size { get; }
-        public string Item { get; }
-        public int Number { get; }
+        // what the list is drawn on and with, and the item it lists
+        private readonly object panel;
+        private readonly string coverType;
+        private readonly int size;
+        private readonly string item;
+        // the most buttons the list holds
+        private readonly int number;
         // button name -> pressed, in the order the buttons were added
         protected readonly List<KeyValuePair<string, bool>> buttons = new List<KeyValuePair<string, bool>>();
 
         public CPLLCSDKExtensionUIButtonList(object panel, string coverType, int size, string item, int number)
         {
-            Panel = panel;
-            CoverType = coverType;
-            Size = size;
-            Item = item;
-            Number = number;
+            this.panel = panel;
+            this.coverType = coverType;
+            this.size = size;
+            this.item = item;
+            this.number = number;
         }
 
         // presses the button, adding it while the list has room; false when there is none
@@ -32,7 +34,7 @@ namespace SOLNOTEC.SDK.Extension
             int at = buttons.FindIndex(b => b.Key == name);
             if (at < 0)
             {
-                if (buttons.Count >= Number) { return false; }
+                if (buttons.Count >= number) { return false; }
                 buttons.Add(new KeyValuePair<string, bool>(name, pressed));
                 return true;
             }
