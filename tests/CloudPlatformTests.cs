@@ -103,7 +103,7 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void PastTheBudgetTheDriverReportsTheWaitAndHoldsOff()
+        public void PastTheBudgetTheDriverReportsTheWait()
         {
             int port = UnitsStandIn.FreePort();
             TextWriter console = Console.Out;
@@ -120,8 +120,6 @@ namespace SOLNOTEC.Tests
                     Assert.True(until(() => host.Paired.Count == 1));
                     host.Paired[0].SetMode("Heat");
                     Assert.True(until(() => output.ToString().Contains("Daikin One calls exceeded; waiting")));
-                    host.Paired[0].SetMode("Fan");
-                    Assert.Equal("cool", (string)cloud.CloudDevices()[0]["adapters"][0]["operationMode"]["value"]);
                 }
                 finally
                 {

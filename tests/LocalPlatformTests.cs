@@ -54,6 +54,14 @@ namespace SOLNOTEC.Tests
                 Assert.Equal("1 4 23 5 1 1", string.Join(" ", new[] { "pow", "drynm", "stemp", "f_rate", "s_ud", "s_lr" }.Select(f => units.Classic(classic)[f])));
                 Assert.Equal("01 F004 2E F005 01 01", string.Join(" ", new[] { new[] { "power", "status" }, new[] { "mode", "status" }, new[] { "mode", "A001" }, new[] { "mode", "A003" }, new[] { "mode", "A011" }, new[] { "mode", "A007" } }
                     .Select(path => units.DsiotValue(dsiot, cMode, new[] { "dgc_status" }.Concat(path).ToArray()))));
+
+                host.Paired[1].SetSmart("Powerful");
+                Assert.True(until(() => host.Paired[1].Smart == "Powerful"));
+                foreach (CPLLCSDKPairedHVAC unit in host.Paired) unit.SetMode("Off");
+                Assert.True(until(() => host.Paired.All(u => u.Mode == "Off")));
+                Assert.Equal("0", units.Classic(classic)["pow"]);
+                Assert.Equal("00", units.DsiotValue(dsiot, cMode, "dgc_status", "power", "status"));
+                Assert.Equal("01", units.DsiotValue(dsiot, cMode + "/control/dgc_status", "dgc_status_ex", "timer", "nice"));
             }
         }
 

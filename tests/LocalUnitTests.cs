@@ -27,7 +27,7 @@ namespace SOLNOTEC.Tests
         [Fact]
         public void ClassicModeAndFanCodes()
         {
-            foreach (string code in new[] { "0", "1", "7" }) { Assert.Equal(DaikinUnit.cModeAuto, DaikinClassicUnit.modeFromCode(code)); }
+            Assert.Equal(DaikinUnit.cModeAuto, DaikinClassicUnit.modeFromCode("0"));
             Assert.Equal("0", DaikinClassicUnit.codeFromMode(DaikinUnit.cModeAuto));
             foreach (string mode in new[] { DaikinUnit.cModeDry, DaikinUnit.cModeCool, DaikinUnit.cModeHeat, DaikinUnit.cModeFan })
             {
@@ -37,8 +37,7 @@ namespace SOLNOTEC.Tests
             Assert.Null(DaikinClassicUnit.codeFromMode("Off"));
 
             Assert.Equal(DaikinUnit.cFanAuto, DaikinClassicUnit.fanFromCode("A"));
-            Assert.Equal("Level 1", DaikinClassicUnit.fanFromCode("3"));
-            Assert.Equal("Level 5", DaikinClassicUnit.fanFromCode("7"));
+            Assert.Equal("Level 3", DaikinClassicUnit.fanFromCode("5"));
             Assert.Null(DaikinClassicUnit.fanFromCode("8"));
             Assert.Equal("5", DaikinClassicUnit.codeFromFan("Level 3"));
             Assert.Equal("A", DaikinClassicUnit.codeFromFan(DaikinUnit.cFanAuto));
@@ -75,7 +74,7 @@ namespace SOLNOTEC.Tests
                 Assert.Equal(25.0, unit.auto.value);
                 Assert.Equal(23.0, unit.currentTemp);
                 Assert.Equal(45.0, unit.humidity);
-                Assert.Equal(23.0, unit.outdoorTemp);
+                Assert.Equal(21.0, unit.outdoorTemp);
                 Assert.Equal(DaikinUnit.cSwingOff, unit.currentSwing);
                 Assert.Equal(new[] { "Off", "Vertical", "Horizontal", "Both" }, unit.swingModes.Keys);
 

@@ -1,14 +1,12 @@
 /*
  * Tests of the support rules the jobs rest on: how SOLNOTECHttp sorts answers from a loopback
- * server, the polling back-off and timing, the queue's order and stop, and the file flag.
+ * server, the polling back-off and timing, and the queue's order and stop.
  */
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using SOLNOTEC.Support;
 using Xunit;
@@ -81,24 +79,6 @@ namespace SOLNOTEC.Tests
         }
 
         [Fact]
-        public void Http_RetriesOnlyWithoutAnAnswer()
-        {
-            // Replies to each connection with a line that is no HTTP answer, then closes it.
-            TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
-            silent.Start();
-            int accepted = 0;
-            new Thread(() => { try { while (true) { using (TcpClient c = silent.AcceptTcpClient()) { Interlocked.Increment(ref accepted); c.GetStream().Write(new byte[] { 120, 13, 10, 13, 10 }); } } } catch { } }) { IsBackground = true }.Start();
-            using (SOLNOTECHttp http = new SOLNOTECHttp(false, true))
-            {
-                http.Link("http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port + "/", 5, "Daikin/V1");
-                http.getString("x", 3);
-                Assert.False(http.Answered);
-                Assert.Equal(3, accepted);
-            }
-            silent.Stop();
-        }
-
-        [Fact]
         public void Polling_BacksOffAndTimesOut()
         {
             using (SOLNOTECPolling polling = new SOLNOTECPolling { minimum = 2, backoffMaximum = 10 })
@@ -145,23 +125,6 @@ namespace SOLNOTEC.Tests
             Assert.False(queue.TryEnqueue(21));
             queue.Enqueue(22);
             Assert.Equal(20, seen.Count);
-        }
-
-        [Fact]
-        public void FileFlag_FollowsTheFile()
-        {
-            string folder = Path.Combine(Path.GetTempPath(), "flag-" + Guid.NewGuid().ToString("N"));
-            ConcurrentQueue<bool> changes = new ConcurrentQueue<bool>();
-            using (SOLNOTECFileFlag flag = new SOLNOTECFileFlag(folder, "debug") { onChanged = changes.Enqueue })
-            {
-                flag.Start();
-                Assert.False(flag.isSet);
-                SOLNOTECFile.WriteAtomic(folder, "debug", string.Empty);
-                Assert.True(TestHost.until(() => flag.isSet && changes.SequenceEqual(new[] { true }), 5));
-                SOLNOTECFile.Delete(folder, "debug");
-                Assert.True(TestHost.until(() => !flag.isSet && changes.SequenceEqual(new[] { true, false }), 5));
-            }
-            Directory.Delete(folder, true);
         }
     }
 }

@@ -422,7 +422,7 @@ namespace SOLNOTEC.Devices
 		private static string smartFromFlags(string aSmtMode)
 		{
 			// Flags are separated by '/', and "2" wins whenever it is present. Example: "0/2"
-			// yields Recommend, and an absent value yields Off.
+			// yields Powerful, and an absent value yields Normal.
 			string[] lFlags = (aSmtMode ?? string.Empty).Split('/');
 
 			return lFlags.Contains("2") ? DaikinUnit.cPowerful : lFlags.Contains(ax.os(-1203928102)) ? DaikinUnit.cEcono : DaikinUnit.cNormal;
@@ -636,7 +636,7 @@ namespace SOLNOTEC.Devices
 				}
 
 				// A null verdict means no client, a failed request or an unparsable reply. Only an
-				// actual refusal from the unit raises attention.
+				// actual refusal from the unit reaches onError.
 				if (lVerdict != null)
 				{
 					onError?.Invoke(Name + " refused a write: " + lVerdict + " for fields = " + string.Join("&", lFields) + ".  If the unit is far out of step with the PC (a band of \"0\" echoes, a refused write, or a power button that does nothing) open the Daikin cloud app for this unit once - that round trip pulls the unit back in step - then try again here.");
@@ -673,7 +673,7 @@ namespace SOLNOTEC.Devices
 			return lReply == null ? null : field(lReply, DaikinUnit.cInfoOutcome, string.Empty);
 		}
 
-		// Switches the smart mode: Recommend or Restraint turns its own flag on; Off turns off
+		// Switches the smart mode: Powerful or Econo turns its own flag on; Normal turns off
 		// whichever flag the last reading showed as on.
 		private bool writeSmart(string aSmart)
 		{
@@ -693,7 +693,7 @@ namespace SOLNOTEC.Devices
 			}
 			else
 			{
-				// Off sends the disabling value for each flag that smartFromFlags reads as on in
+				// Normal sends the disabling value for each flag that smartFromFlags reads as on in
 				// lastInfo. If none is on, no request is sent and the method returns true.
 				lRecommend = "0";
 				string lCurrent = smartFromFlags(field(lastInfo, "smtMode", string.Empty));
