@@ -57,6 +57,11 @@ namespace SOLNOTEC.Tests
                 JToken point = cloud.CloudDevices().Single(d => (string)d["adapters"][0]["name"]["value"] == "Hall")["adapters"][0];
                 Assert.Equal("on heat 23 fixed 3 on", string.Join(" ", new[] { "onOffMode.value", "operationMode.value", "temperatureControl.value.operationModes.heat.setpoints.roomTemperature.value",
                     "fanControl.value.operationModes.heat.fanSpeed.currentMode.value", "fanControl.value.operationModes.heat.fanSpeed.modes.fixed.value", "econoMode.value" }.Select(p => (string)point.SelectToken(p))));
+
+                // with the credentials cleared the retired client reaches the cloud no more
+                host.Set("2/Daikin/C1C_ClientID", "").Set("2/Daikin/C1C_ClientSecret", "").Save("2:_cloud");
+                hall.SetMode("Cool");
+                Assert.False(until(() => (string)cloud.CloudDevices().Single(d => (string)d["adapters"][0]["name"]["value"] == "Hall").SelectToken("adapters[0].operationMode.value") == "cool", 2));
             }
         }
 

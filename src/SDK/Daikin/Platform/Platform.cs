@@ -432,11 +432,13 @@ namespace SOLNOTEC.SDK.Daikin.Platform
                 return;
             }
             // Detaching the token callbacks stops a retired client from saving or clearing tokens;
-            // decrementBegin then runs on a pool thread instead of the caller's thread.
+            // its disposal, which stops its polling and connections, and decrementBegin then run
+            // on a pool thread instead of the caller's thread.
             onecta.onRefreshToken = null;
             onecta.onInvalidToken = null;
             ThreadPool.QueueUserWorkItem((_) =>
             {
+                onecta.Dispose();
                 decrementBegin();
             });
         }
