@@ -685,11 +685,11 @@ namespace SOLNOTEC.Devices
 
 			if (aSmart == DaikinUnit.cPowerful)
 			{
-				lFlags.Add("1");
+				lFlags.Add("2");
 			}
 			else if (aSmart == DaikinUnit.cEcono)
 			{
-				lFlags.Add("2");
+				lFlags.Add("1");
 			}
 			else
 			{
@@ -700,12 +700,12 @@ namespace SOLNOTEC.Devices
 
 				if (lCurrent == DaikinUnit.cPowerful)
 				{
-					lFlags.Add("1");
+					lFlags.Add("2");
 				}
 
 				if (lCurrent == DaikinUnit.cEcono)
 				{
-					lFlags.Add("2");
+					lFlags.Add("1");
 				}
 			}
 
