@@ -365,11 +365,12 @@ namespace SOLNOTEC.Devices
 
                 // &= evaluates every send, so later settings are still tried after one fails, but
                 // the result becomes false. Power-off goes first, through onOffMode when the unit
-                // has it, otherwise by setting operationMode to "off".
+                // has it, otherwise by setting operationMode to "off"; such a unit then takes no
+                // mode write, since that would switch it back on.
                 if (change.power == false)
                     success &= hasOnOff ? send("onOffMode", "off", null) : send("operationMode", "off", null);
 
-                if (change.mode != null && onectaMode != targetMode)
+                if (change.mode != null && onectaMode != targetMode && (hasOnOff || change.power != false))
                     success &= send("operationMode", targetMode, null);
 
                 if (change.power == true && hasOnOff && scalar(cc, "onOffMode") != "on")
