@@ -80,9 +80,10 @@ namespace SOLNOTEC.License
         public void Dispose()
         {
             if (onConsole != null) { onConsole("SOLNOTEC_DevSw:Dispose()"); }
-            // Set before the parts are disposed, so a poll or flag event already under way returns
-            // early in recheck() or onChange().
-            disposed = true;
+            // Set under checkLock before the parts are disposed, so a poll or flag event already
+            // under way returns early in recheck() or onChange(), and an evaluation in progress
+            // ends before the logger is stopped.
+            lock (checkLock) { disposed = true; }
 
             if (retryPolling != null) { retryPolling.Dispose(); }
             if (localFFlag != null) { localFFlag.Dispose(); }
@@ -157,7 +158,7 @@ namespace SOLNOTEC.License
                 // Reading lastWired and both flags under the lock gives one consistent answer when
                 // two watches fire together.
                 evaluation = startedSwitch || lastWired || (localFFlag != null && localFFlag.isSet) || (sharedFFlag != null && sharedFFlag.isSet);
-                if (evaluation == isOn) { return; }
+                if (disposed || evaluation == isOn) { return; }
 
                 CrestronConsole.PrintLine(moduleTag + ":" + driverVersion + " DEBUG:" + (evaluation ? " on" : " off"));
                 isOn = evaluation;
