@@ -54,14 +54,15 @@ namespace SOLNOTEC.Tests
                 hall.SetFan("Level 3");
                 hall.SetSmart("Econo");
                 Assert.True(until(() => (hall.Mode, hall.Setpoint, hall.Fan, hall.Smart) == ("Heat", 23.0, "Level 3", "Econo")));
-                JToken point = cloud.CloudDevices().Single(d => (string)d["adapters"][0]["name"]["value"] == "Hall")["adapters"][0];
+                Func<JToken> hallPoint = () => cloud.CloudDevices().Single(d => (string)d["adapters"][0]["name"]["value"] == "Hall")["adapters"][0];
+                JToken point = hallPoint();
                 Assert.Equal("on heat 23 fixed 3 on", string.Join(" ", new[] { "onOffMode.value", "operationMode.value", "temperatureControl.value.operationModes.heat.setpoints.roomTemperature.value",
                     "fanControl.value.operationModes.heat.fanSpeed.currentMode.value", "fanControl.value.operationModes.heat.fanSpeed.modes.fixed.value", "econoMode.value" }.Select(p => (string)point.SelectToken(p))));
 
                 // with the credentials cleared the retired client reaches the cloud no more
                 host.Set("2/Daikin/C1C_ClientID", "").Set("2/Daikin/C1C_ClientSecret", "").Save("2:_cloud");
                 hall.SetMode("Cool");
-                Assert.False(until(() => (string)cloud.CloudDevices().Single(d => (string)d["adapters"][0]["name"]["value"] == "Hall").SelectToken("adapters[0].operationMode.value") == "cool", 2));
+                Assert.False(until(() => (string)hallPoint().SelectToken("operationMode.value") == "cool", 2));
             }
         }
 
