@@ -175,7 +175,7 @@ namespace SOLNOTEC.Devices
 
 		private Dictionary<string, string> fetch(string anEndpoint, bool aNeedsAuth)
 		{
-			onConsole?.Invoke("DaikinClassicUnit[" + Name + "].aoa:" + anEndpoint);
+			onConsole?.Invoke("DaikinClassicUnit[" + Name + "].Fetch:" + anEndpoint);
 
 			// Uses a local copy so a muffle on another thread cannot null the client between the
 			// check and the request.
@@ -217,7 +217,7 @@ namespace SOLNOTEC.Devices
 		// needs registering.
 		private bool register()
 		{
-			onConsole?.Invoke("DaikinClassicUnit[" + Name + "].Aoa");
+			onConsole?.Invoke("DaikinClassicUnit[" + Name + "].Register");
 
 			if (deviceUuid == string.Empty || registered)
 			{
@@ -235,7 +235,7 @@ namespace SOLNOTEC.Devices
 
 		internal bool poll()
 		{
-			onConsole?.Invoke("DaikinClassicUnit[" + Name + "].Aob");
+			onConsole?.Invoke("DaikinClassicUnit[" + Name + "].Poll");
 
 			try
 			{
@@ -299,7 +299,7 @@ namespace SOLNOTEC.Devices
 			}
 			catch (Exception lEx)
 			{
-				onException?.Invoke("DaikinClassicUnit[" + Name + "].Aob", lEx);
+				onException?.Invoke("DaikinClassicUnit[" + Name + "].Poll", lEx);
 			}
 
 			return false;
@@ -430,7 +430,7 @@ namespace SOLNOTEC.Devices
 
 		private void apply(Dictionary<string, string> anInfo, Dictionary<string, string> aControl)
 		{
-			onConsole?.Invoke("DaikinClassicUnit[" + Name + "].aoa");
+			onConsole?.Invoke("DaikinClassicUnit[" + Name + "].Apply");
 
 			// Modes are always offered, but fan, swing and smart lists are only set up when the
 			// unit's reply carries their fields.
@@ -648,7 +648,7 @@ namespace SOLNOTEC.Devices
 
 		private string send(List<string> aParameters)
 		{
-			onConsole?.Invoke("DaikinClassicUnit[" + Name + "].Poe:" + string.Join("&", aParameters));
+			onConsole?.Invoke("DaikinClassicUnit[" + Name + "].Send:" + string.Join("&", aParameters));
 
 			SOLNOTECHttp lHttp = http;
 
@@ -677,7 +677,7 @@ namespace SOLNOTEC.Devices
 		// whichever flag the last reading showed as on.
 		private bool writeSmart(string aSmart)
 		{
-			onConsole?.Invoke("DaikinClassicUnit[" + Name + "].Boe:" + aSmart);
+			onConsole?.Invoke("DaikinClassicUnit[" + Name + "].WriteSmart:" + aSmart);
 
 			var lFlags = new List<string>();
 			string lRecommend = "1";
