@@ -2,7 +2,7 @@
  * Drives one air-conditioning unit through its DSIOT JSON gateway by POSTing request envelopes to
  * the dsiot/multireq path and matching each response's fr path to the to path of its request.
  * dsiotPoll reads three status objects in one envelope and takes identity fields from them.
- * fdsiotApplyPairs then decodes power, mode, target, fan, swing, smart mode, humidity and
+ * dsiotApplyPairs then decodes power, mode, target, fan, swing, smart mode, humidity and
  * temperatures and hands them to show. The same decoding records which swing axes and smart
  * options the unit exposes in the dsiotSmart flags. write later uses those flags with the
  * cDsiotBlock table so it builds only keys the last poll found. dsiotLink must run before polls or
@@ -40,17 +40,17 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Last pair A that passed the power and mode checks in dsiotPoll.
         /// </summary>
-        private JObject dsiotStaticPair;
+        private JObject dsiotLastPairA;
         /// <summary>
         /// True when the last poll found a value under any mode's up/down swing key, column 3 of
         /// cDsiotBlock; write sends that axis only then.
         /// </summary>
-        private bool dsiotSmartMd;
+        private bool dsiotSwingUpDown;
         /// <summary>
         /// True when the last poll found a value under any mode's left/right swing key, column 4 of
         /// cDsiotBlock; write sends that axis only then.
         /// </summary>
-        private bool dsiotSmartNicemode;
+        private bool dsiotSwingLeftRight;
         /// <summary>
         /// True when the last poll's control object held the metaKeyNicemode leaf under
         /// metaKeyScheduleTimer; gates the HighRW write, which goes in the control request.
@@ -68,7 +68,7 @@ namespace SOLNOTEC.Devices
         private string dsiotUrl = string.Empty;
         public string Url => dsiotUrl;
 
-        private void fdsiotEstablishUrlValue(string value) => this.dsiotUrl = value;
+        private void setUrl(string value) => this.dsiotUrl = value;
 
         /// <summary>
         /// One DSIOT gateway at the base URL <paramref name="ipOrUrl"/>.
@@ -110,7 +110,7 @@ namespace SOLNOTEC.Devices
             {
                 // Releases the previous link object before replacing it.
                 this.dsiotHttp?.Dispose();
-                this.fdsiotEstablishUrlValue(url.EndsWith("/") ? url : url + "/");
+                this.setUrl(url.EndsWith("/") ? url : url + "/");
                 this.dsiotHttp = new SOLNOTECHttp(false, true) { onConsole = this.onConsole, onException = this.onException };
                 this.dsiotHttp.Link(this.Url, 5, "application/json");
 
@@ -129,8 +129,8 @@ namespace SOLNOTEC.Devices
         internal override void setConsole(Action<string> onConsole)
         {
             base.setConsole(onConsole);
-            var unit = this.dsiotHttp;
-            if (unit != null) unit.onConsole = onConsole;
+            var http = this.dsiotHttp;
+            if (http != null) http.onConsole = onConsole;
         }
 
         /// <summary>
@@ -355,8 +355,8 @@ namespace SOLNOTEC.Devices
                         new[] { DaikinUnit.metaKeyDgcStatusEx });
 
                     // Stored only after the power and mode checks have passed.
-                    this.dsiotStaticPair = pairA;
-                    this.fdsiotApplyPairs(pairA, pairC);
+                    this.dsiotLastPairA = pairA;
+                    this.dsiotApplyPairs(pairA, pairC);
                     return true;
                 }
             }
@@ -382,10 +382,10 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Inverse of the command encoding: names the driver's <c>acFan</c> word for a fan byte.
         /// </summary>
-        internal static string dsiotFanFromByte(string pairFan)
+        internal static string dsiotFanFromByte(string fanByte)
         {
             // Matching ignores case; null or unknown bytes give null.
-            switch ((pairFan ?? string.Empty).ToUpperInvariant())
+            switch ((fanByte ?? string.Empty).ToUpperInvariant())
             {
                 case "F002": return DaikinUnit.cFanAuto;
                 case "F00B": return DaikinUnit.cQuiet;
@@ -418,7 +418,7 @@ namespace SOLNOTEC.Devices
         /// Decodes the main status object (pair A) and the control object (pair C) and shows
         /// the result.
         /// </summary>
-        private void fdsiotApplyPairs(JObject pairA, JObject pairC)
+        private void dsiotApplyPairs(JObject pairA, JObject pairC)
         {
             this.onConsole?.Invoke("DSIOT " + this.Name + " dsiotApplyPairs");
 
@@ -455,19 +455,19 @@ namespace SOLNOTEC.Devices
             string swing = null;
             // Swing axes are also found across all modes, up/down from column 3 and left/right
             // from column 4; either axis alone narrows the offered swings to off plus that axis.
-            bool modeHasOn = DaikinDsiotUnit.cDsiotBlock.Values.Any(v => v[3] != null
+            bool hasUpDown = DaikinDsiotUnit.cDsiotBlock.Values.Any(v => v[3] != null
                 && DaikinDsiotUnit.dsiotValueAt(pairA, new[] { DaikinUnit.metaKeyEmModeSt, v[3] }) != null);
-            bool modeHasOff = DaikinDsiotUnit.cDsiotBlock.Values.Any(v => v[4] != null
+            bool hasLeftRight = DaikinDsiotUnit.cDsiotBlock.Values.Any(v => v[4] != null
                 && DaikinDsiotUnit.dsiotValueAt(pairA, new[] { DaikinUnit.metaKeyEmModeSt, v[4] }) != null);
             // These flags decide which axes write will send.
-            this.dsiotSmartMd = modeHasOn;
-            this.dsiotSmartNicemode = modeHasOff;
-            if (modeHasOn && modeHasOff) this.establishSwings(DaikinUnit.cSwings);
-            else if (modeHasOn) this.establishSwings(new[] { DaikinUnit.cSwingOff, DaikinUnit.cVertical });
-            else if (modeHasOff) this.establishSwings(new[] { DaikinUnit.cSwingOff, DaikinUnit.cHorizontal });
+            this.dsiotSwingUpDown = hasUpDown;
+            this.dsiotSwingLeftRight = hasLeftRight;
+            if (hasUpDown && hasLeftRight) this.establishSwings(DaikinUnit.cSwings);
+            else if (hasUpDown) this.establishSwings(new[] { DaikinUnit.cSwingOff, DaikinUnit.cVertical });
+            else if (hasLeftRight) this.establishSwings(new[] { DaikinUnit.cSwingOff, DaikinUnit.cHorizontal });
 
             // With no current mode or no swing axis at all, swing stays null.
-            if (block != null && (modeHasOn || modeHasOff))
+            if (block != null && (hasUpDown || hasLeftRight))
             {
                 // An axis counts as on when its uppercased value contains the hexBit[3] string; a
                 // missing key reads as empty and so as off.
@@ -483,10 +483,10 @@ namespace SOLNOTEC.Devices
 
             // Power save lives in pair A under metaKeyScheduleTimer and HighRW in pair C; the
             // presence of each leaf alone marks that option as supported.
-            string smd = DaikinDsiotUnit.dsiotValueAt(pairA, new[] { DaikinUnit.metaKeyScheduleTimer, "A011" });
-            string nice = DaikinDsiotUnit.dsiotValueAt(pairC, new[] { DaikinUnit.metaKeyScheduleTimer, DaikinUnit.metaKeyNicemode });
-            this.dsiotSmartPowerSave = smd != null;
-            this.dsiotSmartHighRW = nice != null;
+            string powerSave = DaikinDsiotUnit.dsiotValueAt(pairA, new[] { DaikinUnit.metaKeyScheduleTimer, "A011" });
+            string highRW = DaikinDsiotUnit.dsiotValueAt(pairC, new[] { DaikinUnit.metaKeyScheduleTimer, DaikinUnit.metaKeyNicemode });
+            this.dsiotSmartPowerSave = powerSave != null;
+            this.dsiotSmartHighRW = highRW != null;
             this.establishSmart(this.dsiotSmartHighRW, this.dsiotSmartPowerSave);
 
             string smart = null;
@@ -494,8 +494,8 @@ namespace SOLNOTEC.Devices
             {
                 // HighRW wins when both read cBitOn; when an option is supported but neither is
                 // on, the result is cNormal.
-                smart = nice == DaikinUnit.cBitOn ? DaikinUnit.cPowerful
-                    : smd == DaikinUnit.cBitOn ? DaikinUnit.cEcono
+                smart = highRW == DaikinUnit.cBitOn ? DaikinUnit.cPowerful
+                    : powerSave == DaikinUnit.cBitOn ? DaikinUnit.cEcono
                     : DaikinUnit.cNormal;
             }
 
@@ -533,7 +533,7 @@ namespace SOLNOTEC.Devices
                 fan,
                 swing,
                 smart,
-                tempCoarse == null ? (double?)null : tempCoarse.Value,
+                tempCoarse,
                 hasHumidity ? (double?)humidity : null,
                 indoor);
 
@@ -549,7 +549,7 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Builds a leaf: metaKeyPnLower names it and metaKeyValue holds its string value.
         /// </summary>
-        private static JObject dsiotConv(string key, string value)
+        private static JObject dsiotNode(string key, string value)
         {
             return new JObject { [DaikinUnit.metaKeyPnLower] = key, [DaikinUnit.metaKeyValue] = value };
         }
@@ -557,7 +557,7 @@ namespace SOLNOTEC.Devices
         /// <summary>
         /// Builds a branch whose metaKeyPc array holds the given children in order.
         /// </summary>
-        private static JObject dsiotConv(string key, IEnumerable<JObject> leaves)
+        private static JObject dsiotNode(string key, IEnumerable<JObject> leaves)
         {
             return new JObject { [DaikinUnit.metaKeyPnLower] = key, [DaikinUnit.metaKeyPc] = new JArray(leaves) };
         }
@@ -566,16 +566,16 @@ namespace SOLNOTEC.Devices
         /// Builds one write request to <paramref name="to"/>: the grouped entries sit under
         /// <paramref name="key"/>.
         /// </summary>
-        private static JObject dsiotConv(string to, string key, Dictionary<string, List<JObject>> group)
+        private static JObject dsiotRequest(string to, string key, Dictionary<string, List<JObject>> group)
         {
             // The request has op 3 and a metaKeyPc object named metaKeyEmObjectX; beneath it sits
             // one node named key, and beneath that one node per group entry holding that entry's
             // leaves.
             JObject block = new JObject();
             block["op"] = 3;
-            block[DaikinUnit.metaKeyPc] = dsiotConv(DaikinUnit.metaKeyEmObjectX, new JObject[]
+            block[DaikinUnit.metaKeyPc] = dsiotNode(DaikinUnit.metaKeyEmObjectX, new JObject[]
             {
-                dsiotConv(key, group.Select(e => dsiotConv(e.Key, e.Value))),
+                dsiotNode(key, group.Select(e => dsiotNode(e.Key, e.Value))),
             });
             block["to"] = to;
             return block;
@@ -586,7 +586,7 @@ namespace SOLNOTEC.Devices
             // Creates the list on the first use of mainKey; later calls append, so a leaf name
             // added twice is written twice rather than replaced.
             if (!group.TryGetValue(mainKey, out var items)) group[mainKey] = items = new List<JObject>();
-            items.Add(dsiotConv(key, mainValue));
+            items.Add(dsiotNode(key, mainValue));
         }
 
         /// <summary>
@@ -652,11 +652,11 @@ namespace SOLNOTEC.Devices
                 {
                     // Only axes the last poll found are written; a requested cVertical turns the
                     // up/down axis on and, when that axis exists, the left/right axis off.
-                    if (dsiotSmartMd)
+                    if (dsiotSwingUpDown)
                     {
                         DaikinDsiotUnit.dsiotAdd(group, DaikinUnit.metaKeyEmModeSt, values[3], change.swing == DaikinUnit.cVertical || change.swing == DaikinUnit.cBoth ? DaikinUnit.cBitOn : DaikinUnit.cBitOff);
                     }
-                    if (dsiotSmartNicemode)
+                    if (dsiotSwingLeftRight)
                     {
                         DaikinDsiotUnit.dsiotAdd(group, DaikinUnit.metaKeyEmModeSt, values[4], change.swing == DaikinUnit.cHorizontal || change.swing == DaikinUnit.cBoth ? DaikinUnit.cBitOn : DaikinUnit.cBitOff);
                     }
@@ -676,12 +676,12 @@ namespace SOLNOTEC.Devices
 
                 if (group.Count > 0)
                 {
-                    changeset.Add(DaikinDsiotUnit.dsiotConv("/dsiot/edge/adr_0100.dgc_status", DaikinUnit.metaKeyDgcStatus, group));
+                    changeset.Add(DaikinDsiotUnit.dsiotRequest("/dsiot/edge/adr_0100.dgc_status", DaikinUnit.metaKeyDgcStatus, group));
                 }
 
                 if (pairC.Count > 0)
                 {
-                    changeset.Add(DaikinDsiotUnit.dsiotConv("/dsiot/edge/adr_0100.dgc_status/control/dgc_status", DaikinUnit.metaKeyDgcStatusEx, pairC));
+                    changeset.Add(DaikinDsiotUnit.dsiotRequest("/dsiot/edge/adr_0100.dgc_status/control/dgc_status", DaikinUnit.metaKeyDgcStatusEx, pairC));
                 }
 
                 // If there is nothing to send, for example a swing change when neither axis was
