@@ -93,10 +93,9 @@ namespace SOLNOTEC.Devices
                 return null;
 
             // Otherwise, pick the first operational adapter.
-            var operational = adapters
+            return adapters
                 .OfType<JObject>()
                 .FirstOrDefault(a => (string)a["isInErrorState"] != "true");
-            return operational;
         }
 
         /// <summary>
@@ -106,12 +105,6 @@ namespace SOLNOTEC.Devices
         private JObject embedded(string id)
         {
             var adapters = _data?["adapters"] as JArray;
-
-            if (id == "climateControl")
-            {
-                if (adapters == null) return null;
-                return adapters.OfType<JObject>().FirstOrDefault(x => (string)x["embeddedId"] == id);
-            }
 
             if (adapters == null) return null;
             return adapters.OfType<JObject>().FirstOrDefault(x => (string)x["embeddedId"] == id);
@@ -205,7 +198,7 @@ namespace SOLNOTEC.Devices
             establishModes(supportedModes.Select(humanMode).Where(x => x != null));
 
             var onectaMode = scalar(climate, "operationMode");
-            var currentMode = humanMode(onectaMode);
+            var reportedMode = humanMode(onectaMode);
             // onOffMode decides power when it is present; otherwise any operationMode other than
             // "off" or empty counts as on.
             var onState = (climate["onOffMode"] != null) ? scalar(climate, "onOffMode") == "on" : onectaMode != "off" && onectaMode != string.Empty;
@@ -221,23 +214,23 @@ namespace SOLNOTEC.Devices
             {
                 // Missing bounds fall back to 10–32 in 0.5 steps. setRange is called only when a
                 // value differs from auto's current ones.
-                var bMin = number(tempRange["minValue"]) ?? 10.0;
-                var bMax = number(tempRange["maxValue"]) ?? 32.0;
-                var bStep = number(tempRange["stepValue"]) ?? 0.5;
-                if (auto.min != bMin || auto.max != bMax || auto.step != bStep)
-                    setRange(bMin, bMax, bStep);
+                var min = number(tempRange["minValue"]) ?? cMin;
+                var max = number(tempRange["maxValue"]) ?? cMax;
+                var step = number(tempRange["stepValue"]) ?? 0.5;
+                if (auto.min != min || auto.max != max || auto.step != step)
+                    setRange(min, max, step);
             }
 
-            var modes = climate["fanControl"]?["value"]?["operationModes"] as JObject;
+            var fanControlModes = climate["fanControl"]?["value"]?["operationModes"] as JObject;
             string currentFan = null, currentSwing = null;
-            if (modes != null)
+            if (fanControlModes != null)
             {
                 var fanSet = new HashSet<string>();
                 var sawVertical = false;
                 var sawHorizontal = false;
                 // Fan and swing capabilities are collected across all modes, not just the active
                 // one.
-                foreach (var mode in modes.Properties())
+                foreach (var mode in fanControlModes.Properties())
                 {
                     var speed = mode.Value["fanSpeed"];
                     var options = speed?["currentMode"]?["values"] as JArray;
@@ -268,18 +261,18 @@ namespace SOLNOTEC.Devices
                 else if (sawHorizontal)
                     establishSwings(new[] { cSwingOff, cHorizontal });
 
-                var active = modes[modeForParams ?? string.Empty];
-                var mainFanType = (string)active?["fanSpeed"]?["currentMode"]?["value"];
-                if (mainFanType == "auto")
+                var active = fanControlModes[modeForParams ?? string.Empty];
+                var fanSpeedMode = (string)active?["fanSpeed"]?["currentMode"]?["value"];
+                if (fanSpeedMode == "auto")
                     currentFan = cFanAuto;
-                else if (mainFanType == "quiet")
+                else if (fanSpeedMode == "quiet")
                     currentFan = cQuiet;
 
-                else if (mainFanType == "fixed")
+                else if (fanSpeedMode == "fixed")
                 {
                     // A missing fixed value gives 0, which is passed to fanName as it is.
-                    var tierIndex = (int)(number(active["fanSpeed"]["modes"]?["fixed"]?["value"]) ?? 0);
-                    currentFan = fanName(tierIndex);
+                    var level = (int)(number(active["fanSpeed"]["modes"]?["fixed"]?["value"]) ?? 0);
+                    currentFan = fanName(level);
                 }
 
                 var verticalSwing = (string)active?["fanDirection"]?["vertical"]?["currentMode"]?["value"];
@@ -304,19 +297,19 @@ namespace SOLNOTEC.Devices
                 currentSmart = scalar(climate, "econoMode") == "on" ? cEcono : scalar(climate, "powerfulMode") == "on" ? cPowerful : cNormal;
 
             var measured = climate["sensoryData"]?["value"];
-            show(onState, currentMode, target,
+            show(onState, reportedMode, target,
                         currentFan, currentSwing, currentSmart,
                         number(measured?["roomTemperature"]?["value"]),
                         number(measured?["humidity"]?["value"]),
                         number(measured?["outdoorTemperature"]?["value"]));
         }
 
-        private bool send(string tier, JToken value, string path)
+        private bool send(string characteristic, JToken value, string path)
         {
             // A failed cloud write leaves both the cache and the cooldown untouched.
-            if (!_parent.patch(deviceId, embeddedId, tier, value, path)) return false;
+            if (!_parent.patch(deviceId, embeddedId, characteristic, value, path)) return false;
 
-            if (_data != null && embedded("climateControl") is JObject cc && cc[tier] is JObject branch)
+            if (_data != null && embedded("climateControl") is JObject cc && cc[characteristic] is JObject branch)
             {
                 if (path == null)
                     branch["value"] = value;
@@ -340,7 +333,7 @@ namespace SOLNOTEC.Devices
 
             // Unforced refreshes in the next 90 seconds are dropped, so they cannot replace the
             // locally patched values.
-            _unitCooldown = DateTime.UtcNow.AddSeconds(90.0);
+            _unitCooldown = DateTime.UtcNow.AddSeconds(SOLNOTECOnecta.cHoldSeconds);
             return true;
         }
 
