@@ -118,7 +118,7 @@ namespace SOLNOTEC.Devices
                     if (http.Outcome == HttpOutcome.Refused) { return false; }
                     if (!http.Succeeded) { return null; }
                     Dictionary<string, string> reply = DaikinClassicUnit.parse(answer);
-                    return reply == null ? (bool?)null : reply[DaikinUnit.cInfoOutcome] == DaikinUnit.cOutcomeOk;
+                    return reply == null ? null : reply[DaikinUnit.cInfoOutcome] == DaikinUnit.cOutcomeOk;
                 }
             }
             catch (Exception ex) { onException?.Invoke("SOLNOTECDaikin checkLogin", ex); }

@@ -92,8 +92,8 @@ namespace SOLNOTEC.Devices
         private string                          _clientSecret = string.Empty;
         private string                          _redirectUri = string.Empty;
         private string                          _refreshToken = string.Empty;
-        private string                          _idpUrl = "https://idp.onecta.daikineurope.com/";
-        private string                          _apiUrl = "https://api.onecta.daikineurope.com/";
+        private string                          _idpUrl = cIdp;
+        private string                          _apiUrl = cApi;
 
         public string                           clientId                                                    { get { return _clientId; } set { _clientId = value; } }
         public string                           clientSecret                                                { get { return _clientSecret; } set { _clientSecret = value; } }
@@ -140,7 +140,7 @@ namespace SOLNOTEC.Devices
         }
 
         /// <summary>The URL to open for someone to sign their Daikin account in.</summary>
-        public static string authorizeUrl(string clientId, string redirectUri, string state, string idp = "https://idp.onecta.daikineurope.com/")
+        public static string authorizeUrl(string clientId, string redirectUri, string state, string idp = cIdp)
         {
             // Builds an OAuth authorization-code request; every value is escaped and null becomes
             // empty. The caller's state travels through the sign-in and comes back to the redirect
@@ -183,7 +183,7 @@ namespace SOLNOTEC.Devices
                     string answer = http.postString("v1/token", SOLNOTECHttp.form("grant_type", "refresh_token", "refresh_token", "check", "client_id", clientId, "client_secret", clientSecret), null, "application/x-www-form-urlencoded");
                     if (!http.Answered) return null;
                     if (http.Status == 401 || http.Status == 403 || (answer ?? string.Empty).Contains("invalid_client")) return false;
-                    return http.Status == 400 || http.Succeeded ? true : (bool?)null;
+                    return http.Status == 400 || http.Succeeded ? true : null;
                 }
             }
             catch (Exception ex) { onException?.Invoke("Onecta checkLogin failed", ex); }
@@ -193,7 +193,7 @@ namespace SOLNOTEC.Devices
         /// <summary>Renews the access token with the refresh token. False if there is none or it was refused.</summary>
         private bool? renewToken()
         {
-            onConsole?.Invoke("Onecta refreshToken");
+            onConsole?.Invoke("Onecta renewToken");
             // With no refresh token nothing is sent, and the answer is a plain refusal.
             if (string.IsNullOrEmpty(refreshToken)) return false;
             return requestToken(SOLNOTECHttp.form("grant_type", "refresh_token", "refresh_token", refreshToken, "client_id", clientId, "client_secret", clientSecret));
@@ -221,7 +221,7 @@ namespace SOLNOTEC.Devices
                     onConsole?.Invoke("Onecta token refused status=" + idpHttp.Status + " " + answer);
                     // An outcome of Later means try again, so it gives null and tokenValid does
                     // not ask for a new sign-in; any other failure is a refusal.
-                    return idpHttp.Outcome == HttpOutcome.Later ? (bool?)null : false;
+                    return idpHttp.Outcome == HttpOutcome.Later ? null : false;
                 }
                 JObject                 json = JObject.Parse(answer);
                 string                  token = (string)json["access_token"] ?? string.Empty;
@@ -230,8 +230,7 @@ namespace SOLNOTEC.Devices
                 // it would be max(60, 30) = 60 seconds. The missing-value default is 3600.
                 int                     expires = (int?)json["expires_in"] ?? 3600;
                 accessToken = token;
-                DateTime                until = DateTime.UtcNow.AddSeconds(Math.Max(60, expires - 60));
-                accessExpires = until;
+                accessExpires = DateTime.UtcNow.AddSeconds(Math.Max(60, expires - 60));
                 string                  renewed = (string)json["refresh_token"] ?? string.Empty;
                 // The service may rotate the refresh token; a new value replaces the stored one,
                 // and an answer without one keeps the old value.
