@@ -55,7 +55,7 @@ namespace SOLNOTEC.SDK.Daikin.Platform
         /// loadSavedTokenCloud returns it ahead of the persisted copy, so a write still waiting in
         /// saveQ is already visible.
         /// </summary>
-        private volatile string saveV;
+        private volatile string latestRefreshToken;
         private volatile bool stopping;
         /// <summary>
         /// Number of discovery passes under way, raised by onBegin and lowered by onEnd of either
@@ -317,8 +317,8 @@ namespace SOLNOTEC.SDK.Daikin.Platform
             }
 
             // checkLogin runs outside the lock; a rejection drops the client and flags the secret.
-            var validToken = onecta.checkLogin(clientId, clientSecret);
-            if (validToken == false)
+            var validLogin = onecta.checkLogin(clientId, clientSecret);
+            if (validLogin == false)
             {
                 clearOnecta();
                 invalidOption("2/Daikin/C1C_ClientSecret", "Unable to use cloud tokens, check values and recreate");
@@ -447,13 +447,13 @@ namespace SOLNOTEC.SDK.Daikin.Platform
         /// then the cloud client, but only if a cloud key was returned, a client exists and
         /// stopping is not set. Cloud minutes are converted to seconds, so 15 becomes 900.
         /// </summary>
-        private void linkInBackground(string linkedKey, int polling, string cloud, int minutes)
+        private void linkInBackground(string units, int polling, string cloud, int minutes)
         {
-            onConsole?.Invoke($"{typeof(SOLNOTEC.SDK.Daikin.Platform.Platform).FullName}.linkInBackground {linkedKey} {polling} {cloud != string.Empty} {minutes}");
+            onConsole?.Invoke($"{typeof(SOLNOTEC.SDK.Daikin.Platform.Platform).FullName}.linkInBackground {units} {polling} {cloud != string.Empty} {minutes}");
             try
             {
                 daikin.pollingSeconds = polling;
-                daikin.Link(linkedKey);
+                daikin.Link(units);
                 // Reads onecta once so the checks and calls below all use the same instance.
                 var onecta = this.onecta;
                 if (cloud != string.Empty && onecta != null && !stopping)
@@ -500,15 +500,15 @@ namespace SOLNOTEC.SDK.Daikin.Platform
         private bool cloudLink()
         {
             onConsole?.Invoke("Platform.cloudLink");
-            var daikincloud = cachedItems().ContainsKey("2/Daikin/C1C_Cloud") && cachedIO().getBool("2/Daikin/C1C_Cloud");
-            var cloudToken = loadSavedTokenCloud("SAVE_1C1C_Cloud");
-            var cloud = daikincloud ? "1" : "0";
-            var enabled = cloudToken == "1" || (cloudToken == string.Empty && loadSavedTokenCloud() != string.Empty);
-            if (cloud != cloudToken)
+            var cloudChecked = cachedItems().ContainsKey("2/Daikin/C1C_Cloud") && cachedIO().getBool("2/Daikin/C1C_Cloud");
+            var savedCloud = loadSavedTokenCloud("SAVE_1C1C_Cloud");
+            var cloud = cloudChecked ? "1" : "0";
+            var enabled = savedCloud == "1" || (savedCloud == string.Empty && loadSavedTokenCloud() != string.Empty);
+            if (cloud != savedCloud)
             {
                 storeSavedTokenCloud("SAVE_1C1C_Cloud", cloud);
             }
-            return daikincloud && !enabled;
+            return cloudChecked && !enabled;
         }
         private void cloudLinkOpenLink()
         {
@@ -534,32 +534,32 @@ namespace SOLNOTEC.SDK.Daikin.Platform
         /// </summary>
         private void clearInvalidCloudToken(SOLNOTEC.Devices.SOLNOTECOnecta cloud)
         {
-            onConsole?.Invoke("Platform.clearCloudToken");
+            onConsole?.Invoke("Platform.clearInvalidCloudToken");
             cloud.refreshToken = string.Empty;
             saveCloudToken(string.Empty);
         }
 
         /// <summary>
-        /// Keeps the token in saveV first, then queues the write; when there is no queue or
+        /// Keeps the token in latestRefreshToken first, then queues the write; when there is no queue or
         /// TryEnqueue refuses, it writes synchronously. Null is stored as empty.
         /// </summary>
         private void saveCloudToken(string token)
         {
             onConsole?.Invoke("Platform.saveCloudToken");
-            this.saveV = token ?? string.Empty;
-            if (saveQ == null || !saveQ.TryEnqueue(saveV))
+            this.latestRefreshToken = token ?? string.Empty;
+            if (saveQ == null || !saveQ.TryEnqueue(latestRefreshToken))
             {
-                storeSavedTokenCloud("SAVE_1C1C_RefreshToken", saveV);
+                storeSavedTokenCloud("SAVE_1C1C_RefreshToken", latestRefreshToken);
             }
         }
 
         /// <summary>
-        /// Prefers the in-memory token, so an empty saveV (a cleared token) hides any persisted
+        /// Prefers the in-memory token, so an empty latestRefreshToken (a cleared token) hides any persisted
         /// value.
         /// </summary>
         private string loadSavedTokenCloud()
         {
-            return saveV ?? loadSavedTokenCloud("SAVE_1C1C_RefreshToken");
+            return latestRefreshToken ?? loadSavedTokenCloud("SAVE_1C1C_RefreshToken");
         }
         /// <summary>
         /// Missing or null saved values read as empty.
