@@ -158,7 +158,7 @@ namespace SOLNOTEC.Devices
             // acMode starts as Cool so a power-on report with no mode still has a mode to show.
             // currentMode stays Off until show() reports otherwise.
             currentMode = "Off";
-            acMode = "Cool";
+            acMode = cModeCool;
             // Half-degree steps across cMin to cMax. A subclass can narrow this later with its own
             // setRange() call.
             setRange(cMin, cMax, 0.5);
@@ -338,7 +338,7 @@ namespace SOLNOTEC.Devices
             currentMode = power ? acMode : "Off";
             // Fan and Dry have no setpoint unless the report carries one. Every other mode keeps a
             // target even when this report left it out.
-            hasTarget = (target != null) || (acMode != "Fan" && acMode != "Dry");
+            hasTarget = (target != null) || (acMode != cModeFan && acMode != cModeDry);
 
             // All three ranges take the same value, which keeps them equal for ToString() and
             // setTarget().
