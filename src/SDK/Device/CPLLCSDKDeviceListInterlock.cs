@@ -17,7 +17,7 @@ namespace SOLNOTEC.SDK.Device
         }
 
         /// <summary>
-        /// Создает для девайса список для устройств
+        /// Creates the interlock list for the device
         /// </summary>
         protected override CPLLCSDKExtensionUIButtonList newList(string item, int number)
         {
