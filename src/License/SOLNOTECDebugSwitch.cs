@@ -40,7 +40,7 @@ namespace SOLNOTEC.License
         private SOLNOTECFileFlag sharedFFlag;
         private SOLNOTECPolling retryPolling;
 
-        private bool lastWired;
+        private bool lastAlsoOn;
         private bool disposed;
         private readonly object checkLock = new object();
 
@@ -131,12 +131,12 @@ namespace SOLNOTEC.License
         private void recheck()
         {
             if (disposed) { return; }
-            bool wired = false;
+            bool alsoOnNow = false;
             // A throwing alsoOn counts as off for this round.
-            try { wired = alsoOn != null && alsoOn(); } catch (Exception e) { if (onException != null) { onException("SOLNOTEC_DevSw:recheck", e); } }
+            try { alsoOnNow = alsoOn != null && alsoOn(); } catch (Exception e) { if (onException != null) { onException("SOLNOTEC_DevSw:recheck", e); } }
             // Only a change in alsoOn's result goes on to onChange(); a steady result ends here.
-            if (wired == lastWired) { return; }
-            lastWired = wired;
+            if (alsoOnNow == lastAlsoOn) { return; }
+            lastAlsoOn = alsoOnNow;
             onChange();
         }
 
@@ -155,9 +155,9 @@ namespace SOLNOTEC.License
             bool evaluation;
             lock (checkLock)
             {
-                // Reading lastWired and both flags under the lock gives one consistent answer when
+                // Reading lastAlsoOn and both flags under the lock gives one consistent answer when
                 // two watches fire together.
-                evaluation = startedSwitch || lastWired || (localFFlag != null && localFFlag.isSet) || (sharedFFlag != null && sharedFFlag.isSet);
+                evaluation = startedSwitch || lastAlsoOn || (localFFlag != null && localFFlag.isSet) || (sharedFFlag != null && sharedFFlag.isSet);
                 if (disposed || evaluation == isOn) { return; }
 
                 CrestronConsole.PrintLine(moduleTag + ":" + driverVersion + " DEBUG:" + (evaluation ? " on" : " off"));
