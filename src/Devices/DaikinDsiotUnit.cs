@@ -4,7 +4,7 @@
  * dsiotPoll reads three status objects in one envelope and takes identity fields from them.
  * dsiotApplyPairs then decodes power, mode, target, fan, swing, smart mode, humidity and
  * temperatures and hands them to show. The same decoding records which swing axes and smart
- * options the unit exposes in the dsiotSmart flags. write later uses those flags with the
+ * options the unit exposes in the dsiotSwing and dsiotSmart flags. write later uses those flags with the
  * cDsiotBlock table so it builds only keys the last poll found. dsiotLink must run before polls or
  * writes can reach the unit, since dsiotPost returns null while no HTTP link exists, and link,
  * poll and write all take _lock so they never overlap.
